@@ -1,0 +1,37 @@
+using CALTETIX.IxlaTro.Toast;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace CALTETIX.IxlaTro.Toast.Theme
+{
+    public partial class Goat : ToastLayeredWindow
+    {
+        public Goat()
+        {
+            InitializeComponent();
+        }
+
+        protected override void SetWindowSize()
+        {
+            base.SetWindowSize();
+
+            TextBlockWidth = ToastComment.ActualWidth;
+            int titleHeight = TitleLines;
+            int commentHeight = CommentLines;
+            if (titleHeight + commentHeight > 4) // コメントが2行まで表示する
+            {
+                BGImageS.Visibility = Visibility.Hidden;
+                BGImageL.Visibility = Visibility.Visible;
+                this.Height = 160;
+                ToastComment.MaxHeight = 80;
+            }
+            else
+            {
+                BGImageS.Visibility = Visibility.Visible;
+                BGImageL.Visibility = Visibility.Hidden;
+                this.Height = 120;
+                ToastComment.MaxHeight = (titleHeight == 1) ? 68 : 48; // タイトルが2行なら、コメントは最大2行にする
+            }
+        }
+    }
+}

@@ -1,0 +1,47 @@
+using System;
+using System.Diagnostics;
+using System.Linq;
+using System.IO;
+using System.Collections.Generic;
+using System.Threading;
+using System.Windows.Forms;
+
+namespace Update3200
+{
+    class Program
+    {
+        static void Main(string[] args)
+        {
+            Directory.SetCurrentDirectory("check");
+            var cprocess = Process.Start("LAVIEWizUWPVersionCheck.exe");
+            cprocess.WaitForExit(5 * 60 * 1000);
+            if (cprocess.ExitCode.ToString() == "1")
+            {
+                var names = new List<string>
+                {
+                    "LAVIEアップデート","SmartUpdate"
+                };
+                var killprocess = Process.GetProcesses().Where(prc => names.Contains(prc.ProcessName)).ToList();
+                killprocess.ForEach(y => { y.Kill(); });
+                Directory.SetCurrentDirectory("..");
+                Directory.SetCurrentDirectory("uninstaller");
+                var pro1 = Process.Start("LavieDlSilentUninstall.exe");
+                pro1.WaitForExit(5 * 60 * 1000);
+                Thread.Sleep(5000);
+                Directory.SetCurrentDirectory("..");
+                Directory.SetCurrentDirectory("installer");
+                if(File.Exists("setup_SmartUpdate_211Q_LAInstall.exe"))
+                {
+                    var installerprocess = Process.Start("setup_SmartUpdate_211Q_LAInstall.exe", "/s");
+                    installerprocess.WaitForExit(5 * 60 * 1000);
+                }
+                else
+                {
+                    var installerprocess = Process.Start("setup_SmartUpdate_211Q.exe", "/s");
+                    installerprocess.WaitForExit(5 * 60 * 1000);
+                }
+                MessageBox.Show("インストールが完了しました。", "LAVIE Wiz");
+            }
+        }
+    }
+}
