@@ -4,7 +4,7 @@ using System.Linq;
 
 using CALTETIX.IxlaTro.Lib.Helpers;
 using CALTETIX.IxlaTro.Lib.Models;
-using CALTETIX.IxlaTro.Lib.Models.AppConfig;
+using static CALTETIX.IxlaTro.Lib.Models.AppConfig;
 using CALTETIX.IxlaTro.WebApi;
 
 namespace CALTETIX.IxlaTro.Core.Services

@@ -6,7 +6,7 @@ using System.Timers;
 
 using CALTETIX.IxlaTro.Lib.Helpers;
 using CALTETIX.IxlaTro.Lib.Models;
-using CALTETIX.IxlaTro.Lib.Models.AppConfig;
+using static CALTETIX.IxlaTro.Lib.Models.AppConfig;
 using CALTETIX.IxlaTro.Lib.Services;
 using CALTETIX.IxlaTro.WebApi;
 

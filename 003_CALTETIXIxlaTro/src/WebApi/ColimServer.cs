@@ -1,3 +1,4 @@
+using CALTETIX.IxlaTro.Core.Models;
 using CALTETIX.IxlaTro.Lib.Helpers;
 using Newtonsoft.Json;
 using System;

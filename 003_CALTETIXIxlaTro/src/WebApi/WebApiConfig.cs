@@ -1,3 +1,4 @@
+using CALTETIX.IxlaTro.Core.Models;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

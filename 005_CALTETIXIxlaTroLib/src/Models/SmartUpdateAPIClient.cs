@@ -119,6 +119,7 @@ namespace CALTETIX.IxlaTro.Lib.Models
 
         public bool isSuccess { get; set; }
         public bool isNotModified { get; set; }
+        public HttpStatusCode StatusCode { get; set; }
 
         public DateTime lastModified { get; set; }
 
@@ -128,6 +129,7 @@ namespace CALTETIX.IxlaTro.Lib.Models
         public APIResponseModel(HttpResponseMessage res)
         {
             this.isSuccess = res.IsSuccessStatusCode;
+            this.StatusCode = res.StatusCode;
             if (res.StatusCode == HttpStatusCode.NotModified) this.isNotModified = true;
         }
 

@@ -11,7 +11,7 @@ namespace CALTETIX.IxlaTro.Lib.Helpers
         {
             get
             {
-                return _instance.GetOrAdd(typeof(T), (t) => { new T(); return; });
+                return _instance.GetOrAdd(typeof(T), (t) => { new T(); return (a) => { }; });
             }
         }
 
@@ -27,7 +27,7 @@ namespace CALTETIX.IxlaTro.Lib.Helpers
         {
             get
             {
-                return Publisher<T>._instance.GetOrAdd(typeof(T), (t) => { new T(); return; });
+                return Publisher<T>._instance.GetOrAdd(typeof(T), (t) => { new T(); return (a) => { }; });
             }
         }
     }
