@@ -855,10 +855,14 @@ namespace CALTETIX.IxlaTro.Lib.Services
         private static string GetSpecialFolderPath(int pCsidl)
         {
             var stringBuilder = new StringBuilder(256);
-            if (SHGetFolderPath(System.IntPtr.Zero, pCsidl, IntPtr.Zero, 0, stringBuilder) == 0)
+            try
             {
-                return stringBuilder.ToString();
+                if (SHGetFolderPath(System.IntPtr.Zero, pCsidl, IntPtr.Zero, 0, stringBuilder) == 0)
+                {
+                    return stringBuilder.ToString();
+                }
             }
+            catch (Exception) { }   // shell32 のない環境
             return "";
         }
 
@@ -876,14 +880,18 @@ namespace CALTETIX.IxlaTro.Lib.Services
 
         public static void PreventSleep(bool flag = true)
         {
-            if (flag)
+            try
             {
-                SetThreadExecutionState(ExecutionState.Continuous | ExecutionState.SystemRequired);
+                if (flag)
+                {
+                    SetThreadExecutionState(ExecutionState.Continuous | ExecutionState.SystemRequired);
+                }
+                else
+                {
+                    SetThreadExecutionState(ExecutionState.Continuous);
+                }
             }
-            else
-            {
-                SetThreadExecutionState(ExecutionState.Continuous);
-            }
+            catch (Exception) { }   // kernel32 のない環境
         }
 
         [DllImport("wininet.dll")]
