@@ -38,7 +38,14 @@ namespace LavieWiz.Examples
                     {
                         Console.WriteLine($"  {u.UpdaterId}: {u.State} (log: {UpdateInfoService.Instance.GetUpdateResult(u.UpdaterId)})");
                     }
-                    Console.WriteLine($"  report page opened: {await service.ReportAsync()}");
+                    try
+                    {
+                        Console.WriteLine($"  report page opened: {await service.ReportAsync()}");
+                    }
+                    catch (Exception e)
+                    {
+                        Console.WriteLine($"  report page: {e.Message}");
+                    }
                 }
             }
         }

@@ -125,6 +125,7 @@ namespace CALTETIX.IxlaTro.Lib.Services
                 {
                     DownloadProgressChanged += (sender, e) =>
                     {
+                        if (_UM == null) return;   // モニターなし（Loader）
                         if (_UM.IsCancellationRequested)
                         {
                             CancelDownload();
