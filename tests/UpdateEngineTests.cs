@@ -23,10 +23,16 @@ namespace LavieWiz.Tests
             Assert.True(AsyncHelper.RunSync(() => SMD.Instance.LookupUpdater()));
         }
 
-        static async Task<UpdateService> Run(UpdateOperation op)
+        static void NewMonitor()
         {
+            (DI<IUpdateMonitor>.Instance as IDisposable)?.Dispose();
             DI<IUpdateMonitor>.Unregister();
             DI<IUpdateMonitor>.Register(new UpdateMonitor());
+        }
+
+        static async Task<UpdateService> Run(UpdateOperation op)
+        {
+            NewMonitor();
             var service = new UpdateService(op);
             await service.UpdateAsync();
             return service;
@@ -116,6 +122,7 @@ namespace LavieWiz.Tests
             var dst = Programs.TempDir();
             var updater = SMD.Instance.XUpdaters[0].DataRoot.Updaters[0];
             updater.UpdateProcedure.Execute[0].Params = $"\"U1001.zip\" \"{dst}\"";
+            (DI<IUpdateMonitor>.Instance as IDisposable)?.Dispose();
             DI<IUpdateMonitor>.Unregister();
             Assert.True(AsyncHelper.RunSync(() => new DownloadManager().DownloadAsync(updater)));
             Assert.True(AsyncHelper.RunSync(() => new InstallManager().InstallAsync(updater)));
@@ -147,8 +154,7 @@ namespace LavieWiz.Tests
             CoreConfig.Instance.AvailableFreeSpace = int.MaxValue;
             try
             {
-                DI<IUpdateMonitor>.Unregister();
-                DI<IUpdateMonitor>.Register(new UpdateMonitor());
+                NewMonitor();
                 var service = new UpdateService(UpdateOperation.Auto);
                 Assert.False(AsyncHelper.RunSync(() => service.UpdateAsync()));
                 Assert.Equal("Failure", State(service, "U1001"));

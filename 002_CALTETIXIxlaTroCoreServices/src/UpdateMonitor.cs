@@ -44,11 +44,11 @@ namespace CALTETIX.IxlaTro.Core.Services
         /// <summary>
         /// ネットワーク切断時のタイマー動作
         /// </summary>
-        private Timer NetDown = new Timer(1);
+        private Timer NetDown = new Timer(1) { AutoReset = false };
         /// <summary>
         /// ネットワーク復旧時のタイマー動作
         /// </summary>
-        private Timer NetUp = new Timer(1);
+        private Timer NetUp = new Timer(1) { AutoReset = false };
 
         /// <summary>
         /// 全体の処理数

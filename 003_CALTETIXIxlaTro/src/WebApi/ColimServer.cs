@@ -298,6 +298,7 @@ namespace CALTETIX.IxlaTro.WebApi
                 while (Socket.State == WebSocketState.Open)
                 {
                     var stringResult = new StringBuilder();
+                    var decoder = Encoding.UTF8.GetDecoder();   // 分割された文字をつなぐ
                     WebSocketReceiveResult result;
                     do
                     {
@@ -309,7 +310,9 @@ namespace CALTETIX.IxlaTro.WebApi
                             return;
                         }
 
-                        var str = Encoding.UTF8.GetString(buffer, 0, result.Count);
+                        var chars = new char[decoder.GetCharCount(buffer, 0, result.Count)];
+                        decoder.GetChars(buffer, 0, result.Count, chars, 0);
+                        var str = new string(chars);
                         stringResult.Append(str);
                     }
                     while (!result.EndOfMessage);

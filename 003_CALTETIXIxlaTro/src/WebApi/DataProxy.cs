@@ -30,18 +30,18 @@ namespace CALTETIX.IxlaTro.WebApi
         public DataHubProxy()
         {
             OnDisconnected += () => { _ConnectionDown.Set(); };
-            Task.Run(new Action(ConnectionWatcher));
+            new Thread(ConnectionWatcher) { IsBackground = true }.Start();
         }
 
-        private async void ConnectionWatcher()
+        private void ConnectionWatcher()
         {
             while (true)
             {
                 _ConnectionDown.WaitOne();
                 while (Socket == null)
                 {
-                    await Connect();
-                    if (Socket == null) await Task.Delay(1000);
+                    Connect().Wait();
+                    if (Socket == null) Thread.Sleep(1000);
                 }
             }
         }
