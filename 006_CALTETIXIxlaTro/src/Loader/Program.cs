@@ -3,6 +3,7 @@ using CALTETIX.IxlaTro.Lib.Helpers;
 using CALTETIX.IxlaTro.Lib.Models;
 using CALTETIX.IxlaTro.Lib.Services;
 using CALTETIX.IxlaTro.Loader.Services;
+using UpdateService = CALTETIX.IxlaTro.Loader.Services.UpdateService;
 using System;
 using System.Diagnostics;
 using System.IO;

@@ -56,6 +56,14 @@ namespace CALTETIX.IxlaTro.Loader.Services
         {
             try
             {
+                ShowToast();    // WPF が読み込めない環境の失敗もここで捕捉する
+            }
+            catch (Exception)
+            {
+            }
+
+            void ShowToast()
+            {
                 var t = (ToastLayeredWindow)Activator.CreateInstance(
                     Type.GetType($"CALTETIX.IxlaTro.Toast.Theme.{Theme},mltoast"));
                 t.Position = StringEx.Convert<ToastPositions>(_UserSettings.ToastPosition, null);
@@ -66,9 +74,6 @@ namespace CALTETIX.IxlaTro.Loader.Services
                     Comment = message.Comment, //得に指定なし
                 };
                 t.ShowToast();
-            }
-            catch (Exception)
-            {
             }
         }
     }
