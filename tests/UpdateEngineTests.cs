@@ -63,11 +63,14 @@ namespace LavieWiz.Tests
         {
             using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\CALTETIX\LavieWizSample"))
                 key.SetValue("BiosVersion", "R1.20");
+            var core = AppConfig.Instance["Core"].Path;
+            Directory.CreateDirectory(Path.GetDirectoryName(core));
+            File.Copy(Path.Combine(Programs.Bin, "SmartUpdate.exe"), core, true);
             SMD.Instance.NotOrderAutoUpdaterIDs.Add("U1003");
             Assert.True(AsyncHelper.RunSync(() => SMD.Instance.LookupUpdater(UpdateTarget.Updater)));
             var config = new FileInfo(Path.Combine(AppConfig.CoreDataFolder, "mlcore.config.settings.json"));
             var lines = _Server.Requests.Split('\n');
-            Assert.Contains("/rest/lookupUpdaterByID/20200901/U1001//?bios=R1.20&core=", lines);                          // registry, fileversion (no Core)
+            Assert.Contains("/rest/lookupUpdaterByID/20200901/U1001//?bios=R1.20&core=3.3.0.0", lines);                   // registry, fileversion
             Assert.Contains($"/rest/lookupUpdaterByID/20200901/U1002//?config={config.Length}&model=", lines);           // filesystem size, wmi
             Assert.Contains($"/rest/lookupUpdaterByID/20200901/U1003//?config={Hash.ComputeHash(config.FullName, "SHA1")}&install=no", lines);
             Assert.Empty(UpdateService.MakeTarget(UpdateOperation.Auto).Where(u => u.UpdaterId == "U1003"));
