@@ -12,12 +12,10 @@ namespace CALTETIX.IxlaTro.Lib.Services
     /// </summary>
     public enum StatusCode
     {
-        Unknown = 0,
         OK = 200,
         Accepted = 202,
         NoContent = 204,
         NotModified = 304,
-        NotFound = 404,
         RequestTimeout = 408,
         ServiceUnavailable = 503,
 
