@@ -1,11 +1,13 @@
 // Example: plays the Core's part in an update run, and no more.
 // Registers the real UpdateMonitor, looks the updaters and gifts up, runs each operation given
 // (Auto, Selections, AutoGift, Gifts:ID[,ID]), reports the result page and prints what came back.
-// The API host comes from mlcore.config (ApiHost), as in the Core.
+// The API host comes from mlcore.config (ApiHost), as in the Core, which also keeps its hub
+// (DataProxy.Hub) connected from its start; with no Core server the reports are dropped.
 using CALTETIX.IxlaTro.Core.Services;
 using CALTETIX.IxlaTro.Lib.Helpers;
 using CALTETIX.IxlaTro.Lib.Models;
 using CALTETIX.IxlaTro.Lib.Services;
+using CALTETIX.IxlaTro.WebApi;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
@@ -16,6 +18,9 @@ namespace LavieWiz.Examples
     {
         static async Task Main(string[] args)
         {
+            var hub = DataProxy.Instance.Hub;   // connects by itself
+            for (int i = 0; i < 30 && !hub.IsConnected; i++) await Task.Delay(100);
+
             var smd = SMD.Instance;
             Console.WriteLine($"LookupUpdater: {await smd.LookupUpdater()}, profile {smd.ProfileID}");
             Console.WriteLine("updaters: " + string.Join(", ", smd.XUpdaters.Select(x => x.DataRoot.Updaters?[0].UpdaterId)));
