@@ -1,8 +1,8 @@
+using CALTETIX.IxlaTro.Lib.Helpers;
 using CALTETIX.IxlaTro.WebApi;
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Threading;
 
@@ -19,11 +19,8 @@ namespace LavieWiz.Tests
         public CoreServerFixture()
         {
             _Server = Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.Combine(Programs.Bin, "../../../../stubs/CoreServer/bin/Debug/net10.0/CoreServer.dll")}\" \"{CallLog}\"") { UseShellExecute = false });
-            for (int i = 0; i < 100; i++)
-            {
-                try { using (new TcpClient("localhost", 7213)) break; }
-                catch (SocketException) { Thread.Sleep(200); }
-            }
+            // up once the Web API answers a ping within its own 100 ms (a new machine's first requests are slower)
+            for (int i = 0; i < 100 && AsyncHelper.RunSync(() => DataClient.Instance.Api.PingAsync()) == ""; i++) Thread.Sleep(200);
             DataClient.Instance.Hub.Connect().Wait();
             for (int i = 0; i < 50 && !DataProxy.Instance.Hub.IsConnected; i++) Thread.Sleep(200);   // the update side reconnects by itself
         }
