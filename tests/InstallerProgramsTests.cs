@@ -23,7 +23,7 @@ namespace LavieWiz.Tests
         {
             var dir = Programs.TempDir();
             var r = Programs.Run(Path.Combine(Programs.Bin, "setup_SmartUpdate_211Q.exe"), "/s", dir);
-            Assert.Equal(0, r.Code);
+            Assert.Equal(1, r.Code);     // the failure is the exit code, for the silent install's caller
             Assert.Contains("Cannot map account name: Users", r.Out);
         }
 
@@ -33,8 +33,10 @@ namespace LavieWiz.Tests
             // 4.x or newer, or a version outside the old ranges: exit 1, no window
             Assert.Equal((1, ""), VersionCheck("3.12.0.0", "4.0.1.0"));
             Assert.Equal((1, ""), VersionCheck("3.20.0.0"));
+            Assert.Equal((1, ""), VersionCheck("10.0.0.0"));
+            Assert.Equal((1, ""), VersionCheck("13.1.0.0"));
             // old ranges and an empty folder (0.0.0.0): the message box is shown (no display here)
-            foreach (var old in new[] { new[] { "2.5.0.0" }, new[] { "3.19.1.0", "3.2.0.0" }, new string[0] })
+            foreach (var old in new[] { new[] { "2.5.0.0" }, new[] { "3.19.1.0", "3.2.0.0" }, new[] { "3.5.0.0" }, new string[0] })
                 Assert.Contains("X-Server required", VersionCheck(old).Out);
         }
 
@@ -49,13 +51,19 @@ namespace LavieWiz.Tests
             File.Copy(Path.Combine(Programs.Bin, "LavieDlSilentUninstall.exe"), Path.Combine(dir, "uninstaller", "LavieDlSilentUninstall.exe"));
             File.Copy(Path.Combine(Programs.Bin, "setup_SmartUpdate_211Q.exe"), Path.Combine(dir, "installer", "setup_SmartUpdate_211Q.exe"));
 
-            var r = Programs.Run(Path.Combine(Programs.Bin, "Update3200.exe"), "", dir,
-                new Dictionary<string, string> { { "LAVIE_UNINSTALL_TARGET", Path.Combine(dir, "old") } });
+            var env = new Dictionary<string, string> { { "LAVIE_UNINSTALL_TARGET", Path.Combine(dir, "old") } };
+            var r = Programs.Run(Path.Combine(Programs.Bin, "Update3200.exe"), "", dir, env);
 
             Assert.False(Directory.Exists(Path.Combine(dir, "old")));
             Assert.Contains("uninstalled", File.ReadAllText(Path.Combine(dir, "uninstaller", "LavieDlSilentUninstall.log")));
-            Assert.Contains("Cannot map account name: Users", r.Out);   // the installer ran with /s
-            Assert.Contains("X-Server required", r.Out);                // then the completion message box
+            Assert.Contains("Cannot map account name: Users", r.Out);   // the installer ran with /s and failed
+            Assert.DoesNotContain("X-Server required", r.Out);          // so no completion message box
+
+            // an installer that succeeds (_LAInstall first): then the completion message box
+            File.Copy(Path.Combine(Programs.Bin, "LavieDlSilentUninstall.exe"), Path.Combine(dir, "installer", "setup_SmartUpdate_211Q_LAInstall.exe"));
+            r = Programs.Run(Path.Combine(Programs.Bin, "Update3200.exe"), "", dir, env);
+            Assert.Contains("/s", File.ReadAllText(Path.Combine(dir, "installer", "LavieDlSilentUninstall.log")));
+            Assert.Contains("X-Server required", r.Out);
         }
     }
 }

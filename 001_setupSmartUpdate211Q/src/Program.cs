@@ -68,6 +68,7 @@ namespace setup_SmartUpdate_211Q
             catch (Exception e)
             {
                 Console.WriteLine(e);
+                Environment.ExitCode = 1;
             }
         }
 
@@ -83,9 +84,10 @@ namespace setup_SmartUpdate_211Q
             proc.StartInfo.RedirectStandardOutput = true;
 
             proc.StartInfo.FileName = "xcopy";
-            proc.StartInfo.Arguments = sourcepath + " " + targetfolder + " /e /i /h /y /r ";
+            proc.StartInfo.Arguments = "\"" + sourcepath + "\" " + targetfolder + " /e /i /h /y /r ";
 
             proc.Start();
+            proc.StandardOutput.ReadToEndAsync();   // 出力を読み切らないと、ファイルが多いときにxcopyが書き込みで止まる
 
             // 終了するまで待つ
             proc.WaitForExit(5000);
@@ -143,7 +145,7 @@ namespace setup_SmartUpdate_211Q
             //コピーするファイルの数だけ繰り返し処理
             for (int i = 0; i < orgfile.Length; i++)
             {
-                proc.StartInfo.Arguments = sourcepath + "\\" + orgfile[i] + " " + targetfolder + "\\" + orgfolder[i] + " /i /h /y /r ";
+                proc.StartInfo.Arguments = "\"" + sourcepath + "\"\\" + orgfile[i] + " " + targetfolder + "\\" + orgfolder[i] + " /i /h /y /r ";
 
                 //処理の進捗をログに出力
                 File.AppendAllText(sourcepath + "\\" + "log" + "\\" + "execlog.txt", date_time + "xcopy " + sourcepath + "\\" + orgfile[i] + " " + targetfolder + "\\" + orgfolder[i] + " /e /i /h /y /r \n");
@@ -179,12 +181,13 @@ namespace setup_SmartUpdate_211Q
             proc.StartInfo.RedirectStandardError = true;
 
             proc.StartInfo.FileName = "xcopy";
-            proc.StartInfo.Arguments = sourcepath + "\\CommonAppData\\CALTETIX\\ " + targetfolder + "\\CommonAppData\\CALTETIX\\ /e /i /h /y /r ";
+            proc.StartInfo.Arguments = "\"" + sourcepath + "\"\\CommonAppData\\CALTETIX\\ " + targetfolder + "\\CommonAppData\\CALTETIX\\ /e /i /h /y /r ";
 
             //処理の進捗をログに出力
             File.AppendAllText(sourcepath + "\\" + "log" + "\\" + "execlog.txt", date_time + "xcopy " + sourcepath + "\\CommonAppData\\CALTETIX\\ " + targetfolder + "\\CommonAppData\\CALTETIX\\ /e /i /h /y /r \n");
 
             proc.Start();
+            proc.StandardOutput.ReadToEnd();   // 出力を読み切らないと、ファイルが多いときにxcopyが書き込みで止まる
 
             // 終了するまで待つ
             proc.WaitForExit();
@@ -234,12 +237,13 @@ namespace setup_SmartUpdate_211Q
 
             for (int i = 0; i < dirList.Length; i++)
             {
-                proc.StartInfo.Arguments = sourcepath + "\\" + dirList[i] + " " + targetfolder + "\\" + dirList[i] + " /e /i /h /y /r ";
+                proc.StartInfo.Arguments = "\"" + sourcepath + "\"\\" + dirList[i] + " " + targetfolder + "\\" + dirList[i] + " /e /i /h /y /r ";
 
                 //処理の進捗をログに出力
                 File.AppendAllText(sourcepath + "\\" + "log" + "\\" + "execlog.txt", date_time + "xcopy " + sourcepath + "\\" + dirList[i] + " " + targetfolder + "\\" + dirList[i] + " /e /i /h /y /r \n");
 
                 proc.Start();
+                proc.StandardOutput.ReadToEnd();   // 出力を読み切らないと、ファイルが多いときにxcopyが書き込みで止まる
 
                 // 終了するまで待つ
                 proc.WaitForExit();
@@ -278,7 +282,7 @@ namespace setup_SmartUpdate_211Q
             {
                 File.AppendAllText(sourcepath + "\\" + "log" + "\\" + "filelist.txt", fileList[i] + "\n");
 
-                fileList2[i] = fileList[i].Replace(@"Lavie Wiz Installer", "\"Lavie Wiz Installer\"");
+                fileList2[i] = "\"" + sourcepath + "\"" + fileList[i].Substring(sourcepath.Length).Replace(@"Lavie Wiz Installer", "\"Lavie Wiz Installer\"");
 
                 File.AppendAllText(sourcepath + "\\" + "log" + "\\" + "filepathlist.txt", fileList2[i] + "\n");
             }

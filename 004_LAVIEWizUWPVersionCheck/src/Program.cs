@@ -40,18 +40,18 @@ namespace LAVIEWizUWPVersionCheck
                     }
                 }
             }
-            if (System.Text.RegularExpressions.Regex.IsMatch(VersionString, @"[4-9][.][0-9]+[.][0-9]+[.][0-9]+"))
+            if (System.Text.RegularExpressions.Regex.IsMatch(VersionString, @"^[4-9][.][0-9]+[.][0-9]+[.][0-9]+$"))
             {
                 // Program higher than 4.0.0.0 exists.
                 IsHigherVersion = true;
             }
-            else if (System.Text.RegularExpressions.Regex.IsMatch(VersionString, @"[0-2][.][0-9]+[.][0-9]+[.][0-9]+"))
+            else if (System.Text.RegularExpressions.Regex.IsMatch(VersionString, @"^[0-2][.][0-9]+[.][0-9]+[.][0-9]+$"))
             {
                 // Program 0.0.0.0 - 2.9.9.0 exist(s).
                 // Needed to update.
                 IsHigherVersion = false;
             }
-            else if (System.Text.RegularExpressions.Regex.IsMatch(VersionString, @"3[.][0-1][0-9]*[.][0-9]+[.][0-9]+"))
+            else if (System.Text.RegularExpressions.Regex.IsMatch(VersionString, @"^3[.]1?[0-9][.][0-9]+[.][0-9]+$"))
             {
                 // Program 3.0.0.0 - 3.19.9.0 exist.
                 // Needed to update.

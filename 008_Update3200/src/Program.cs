@@ -15,7 +15,7 @@ namespace Update3200
             Directory.SetCurrentDirectory("check");
             var cprocess = Process.Start("LAVIEWizUWPVersionCheck.exe");
             cprocess.WaitForExit(5 * 60 * 1000);
-            if (cprocess.ExitCode.ToString() == "1")
+            if (cprocess.HasExited && cprocess.ExitCode.ToString() == "1")
             {
                 var names = new List<string>
                 {
@@ -30,17 +30,19 @@ namespace Update3200
                 Thread.Sleep(5000);
                 Directory.SetCurrentDirectory("..");
                 Directory.SetCurrentDirectory("installer");
+                var installed = false;
                 if(File.Exists("setup_SmartUpdate_211Q_LAInstall.exe"))
                 {
                     var installerprocess = Process.Start("setup_SmartUpdate_211Q_LAInstall.exe", "/s");
-                    installerprocess.WaitForExit(5 * 60 * 1000);
+                    installed = installerprocess.WaitForExit(5 * 60 * 1000) && installerprocess.ExitCode == 0;
                 }
                 else
                 {
                     var installerprocess = Process.Start("setup_SmartUpdate_211Q.exe", "/s");
-                    installerprocess.WaitForExit(5 * 60 * 1000);
+                    installed = installerprocess.WaitForExit(5 * 60 * 1000) && installerprocess.ExitCode == 0;
                 }
-                MessageBox.Show("インストールが完了しました。", "LAVIE Wiz");
+                if (installed)
+                    MessageBox.Show("インストールが完了しました。", "LAVIE Wiz");
             }
         }
     }
