@@ -99,6 +99,40 @@ namespace LavieWiz.Tests
             }
         }
 
+        /// <summary>A front end that answers each page before the send returns, as a fast peer can.</summary>
+        class InstantPeer : UpdateOperator<WebSocket>
+        {
+            public InstantPeer() { Socket = new Answering { Hub = this }; }
+
+            class Answering : WebSocket
+            {
+                public InstantPeer Hub;
+                public override WebSocketState State => WebSocketState.Open;
+                public override Task SendAsync(ArraySegment<byte> buffer, WebSocketMessageType type, bool end, CancellationToken token)
+                {
+                    var packet = Newtonsoft.Json.JsonConvert.DeserializeObject<MessagePacket>(System.Text.Encoding.UTF8.GetString(buffer.Array, buffer.Offset, buffer.Count));
+                    packet.Message = "ResponseAsync";
+                    packet.Page.Response = true.ToString();
+                    return Hub.DispatchMessage(Newtonsoft.Json.JsonConvert.SerializeObject(packet));
+                }
+                public override WebSocketCloseStatus? CloseStatus => null;
+                public override string CloseStatusDescription => null;
+                public override string SubProtocol => null;
+                public override void Abort() { }
+                public override Task CloseAsync(WebSocketCloseStatus s, string d, CancellationToken t) => Task.CompletedTask;
+                public override Task CloseOutputAsync(WebSocketCloseStatus s, string d, CancellationToken t) => Task.CompletedTask;
+                public override Task<WebSocketReceiveResult> ReceiveAsync(ArraySegment<byte> b, CancellationToken t) => throw new NotSupportedException();
+                public override void Dispose() { }
+            }
+        }
+
+        [Fact]
+        public void AnAnswerArrivingWhileThePageIsSentReachesItsWaiter()
+        {
+            var page = new PageInfo { Uri = "laviewiz:", TargetName = "ConfirmDialog", TargetType = RequestType.Dialog, Template = MessageTemplates.NotEnoughDiskSpace };
+            Assert.Equal("True", AsyncHelper.RunSync(() => new InstantPeer().ShowPageAsync(page, 3000)));
+        }
+
         [Fact]
         public void ANetworkDropAsksTheFrontEndAndARefusalCancels()
         {

@@ -113,6 +113,10 @@ namespace LavieWiz.Tests
             Assert.False(Directory.Exists(APISettings.Instance.DownloadFolder("U1001")));      // cleaned after install
             Assert.Equal(UpdaterState.Success, UpdateInfoService.Instance.GetUpdateResult("U1001"));
             Assert.Equal(UpdaterState.NotFound, UpdateInfoService.Instance.GetUpdateResult("U0000"));
+            var log = new UpdateInfoService.UpdaterLog();     // a second result replaces the first and counts the retry
+            log.Add(new UpdaterInfo { UpdaterID = "U1001" });
+            log.Add(new UpdaterInfo { UpdaterID = "U1001" });
+            Assert.Equal(1, log.Results.Single().RetryCount);
 
             // the result page is checked, then handed to the desktop; Mono 6.8's shell-execute cannot hand a URL on, so that raises here
             Assert.Throws<System.ComponentModel.Win32Exception>(() => AsyncHelper.RunSync(() => service.ReportAsync()));
@@ -181,6 +185,10 @@ namespace LavieWiz.Tests
             Assert.Contains("/rest/queryResultLavieGift/20200901/G2002/?bios=", _Server.QueryResults);
 
             SMD.Instance.UpdateTargetGiftIDs = new System.Collections.Generic.List<string> { "G2001" };
+            var gifts = SMD.Instance.XGiftUpdaters;     // an answer with no updater, and an id given twice
+            gifts.Insert(0, new XmlLookupUpdater("") { DataRoot = new LookupUpdater { Updaters = new System.Collections.Generic.List<Updater>() } });
+            gifts.Add(gifts.First(g => g.DataRoot.Updaters?.FirstOrDefault()?.UpdaterId == "G2001"));
+            Assert.Equal("G2001", UpdateService.MakeTarget(UpdateOperation.Gifts).Single().UpdaterId);
             Assert.Equal("Success", State(AsyncHelper.RunSync(() => Run(UpdateOperation.Gifts)), "G2001"));
 
             Environment.SetEnvironmentVariable("ComSpec", "/bin/false-cmd");   // the command cannot start

@@ -37,7 +37,7 @@ namespace CALTETIX.IxlaTro.Core.Services
                 var target = Results.SingleOrDefault(r => r.UpdaterID == result.UpdaterID);
                 if (target != null)
                 {
-                    target.RetryCount++;
+                    result.RetryCount = target.RetryCount + 1;
                     Results.Remove(target);
                 }
                 Results.Add(result);

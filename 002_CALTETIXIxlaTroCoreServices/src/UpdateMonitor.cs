@@ -344,10 +344,13 @@ namespace CALTETIX.IxlaTro.Core.Services
                 {
                     NetDown.Stop();
                     Problem.Reset();
-                    var ret = await ShowConfirmationTemplate("NoInternetConnection", _PID);
-                    if (ret == false)
-                        await this.Cancel(); // キャンセル要求
-                    Problem.Signal();
+                    try
+                    {
+                        var ret = await ShowConfirmationTemplate("NoInternetConnection", _PID);
+                        if (ret == false)
+                            await this.Cancel(); // キャンセル要求
+                    }
+                    finally { Problem.Signal(); }
                 }
                 catch (Exception) { }
             };

@@ -364,7 +364,6 @@ namespace CALTETIX.IxlaTro.WebApi
                                 {
                                     wait.Response = msg;
                                     wait.Set();
-                                    ResSignals.TryRemove(msg.PID, out MsgSignal msg2);
                                 }
                                 else
                                 {
@@ -528,6 +527,7 @@ namespace CALTETIX.IxlaTro.WebApi
                 PID = page.PID
             };
 
+            if (!page.NoResponse) { ResSignals.GetOrAdd(packet.PID, (t) => { return new MsgSignal(); }); }   // 送信直後に届く応答も待機先で受ける
             if (await SendMessageAsync(packet))
             {
                 return true.ToString();

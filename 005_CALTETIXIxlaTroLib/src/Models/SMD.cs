@@ -18,7 +18,7 @@ namespace CALTETIX.IxlaTro.Lib.Models
 
         private static string FilePath => Path.Combine(APISettings.Instance.XmlOutputDir, LavieWizConfig.API_XML_SystemManagedData);
 
-        public static SystemManagedData Instance => _Instance ?? (_Instance = Read());
+        public static SystemManagedData Instance => _Instance ?? (Interlocked.CompareExchange(ref _Instance, Read(), null) ?? _Instance);
 
         /// <summary>
         /// 保存内容から作り直した複製

@@ -101,6 +101,7 @@ namespace CALTETIX.IxlaTro.Lib.Models
 
                     ++count;
                 }
+                client.Dispose();
             }
             catch (Exception ex)
             {

@@ -164,7 +164,7 @@ namespace CALTETIX.IxlaTro.Lib.Models
                 if (sc != StatusCode.OK)
                 {
                     // リトライしても駄目
-                    if (retry == 1)
+                    if (retry == 0)
                     {
                         if (sc == StatusCode.NoContent || sc == StatusCode.NotModified)
                         {

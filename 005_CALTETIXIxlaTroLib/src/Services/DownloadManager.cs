@@ -70,6 +70,7 @@ namespace CALTETIX.IxlaTro.Lib.Services
                 var wd = new WebDownloader();
 
                 var status = await wd.DownloadAsync(uri, dltmp);
+                wd.Dispose();
                 if (status != StatusCode.OK)
                 {
                     if(status == StatusCode.RequestTimeout)
@@ -138,6 +139,11 @@ namespace CALTETIX.IxlaTro.Lib.Services
                         if (e.Cancelled)
                         {
                             tcs.SetResult(StatusCode.Cancelled);
+                            return;
+                        }
+                        if (e.Error != null)
+                        {
+                            tcs.SetResult(((e.Error as WebException)?.Response as HttpWebResponse)?.StatusCode.H2A() ?? StatusCode.FailToDownload);
                             return;
                         }
 

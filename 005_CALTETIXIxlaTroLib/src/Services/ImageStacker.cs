@@ -82,6 +82,7 @@ namespace CALTETIX.IxlaTro.Lib.Services
 
                 var wd = new WebDownloader();
                 var status = await wd.DownloadAsync(url, dltmp);
+                wd.Dispose();
                 if (status != StatusCode.OK)
                 {
 
@@ -133,6 +134,11 @@ namespace CALTETIX.IxlaTro.Lib.Services
                         if (e.Cancelled)
                         {
                             tcs.SetResult(StatusCode.Cancelled);
+                            return;
+                        }
+                        if (e.Error != null)
+                        {
+                            tcs.SetResult(((e.Error as WebException)?.Response as HttpWebResponse)?.StatusCode.H2A() ?? StatusCode.FailToDownload);
                             return;
                         }
 

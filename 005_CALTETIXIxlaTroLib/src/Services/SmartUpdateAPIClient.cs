@@ -336,8 +336,9 @@ namespace CALTETIX.IxlaTro.Lib.Services
             string ret = "Win32_ComputerSystem";
             try
             {
-                var class1 = new ManagementClass("Win32_ComputerSystem");
-                foreach (var obj in class1.GetInstances())
+                using (var class1 = new ManagementClass("Win32_ComputerSystem"))
+                using (var instances = class1.GetInstances())
+                foreach (var obj in instances)
                 {
                     if (string.IsNullOrEmpty(manufacturer))
                     {
@@ -613,10 +614,11 @@ namespace CALTETIX.IxlaTro.Lib.Services
                 }
                 else
                 {
-                    var cls = new ManagementClass(classname);
-                    foreach (var obj in cls.GetInstances())
+                    using (var cls = new ManagementClass(classname))
+                    using (var instances = cls.GetInstances())
+                    foreach (var obj in instances)
                     {
-                        return (string)obj[queryProp];
+                        return obj[queryProp]?.ToString();
                     }
                 }
             }
@@ -693,6 +695,7 @@ namespace CALTETIX.IxlaTro.Lib.Services
                         break;
                 }
 
+                using (mregistry)
                 if (mregistry != null)
                 {
                     if (mregistry.GetValueKind(key) == RegistryValueKind.DWord)

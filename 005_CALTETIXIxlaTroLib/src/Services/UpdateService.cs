@@ -122,7 +122,7 @@ namespace CALTETIX.IxlaTro.Lib.Services
                 case UpdateOperation.Gifts:
                     foreach (var id in _SMD.UpdateTargetGiftIDs)
                     {
-                        var up = _SMD.XGiftUpdaters.SingleOrDefault(g => g.DataRoot.Updaters?[0]?.UpdaterId == id)?.DataRoot.Updaters[0];
+                        var up = _SMD.XGiftUpdaters.Where(x => x.DataRoot?.Updaters?.Count > 0).Select(x => x.DataRoot.Updaters[0]).FirstOrDefault(u => u.UpdaterId == id);
                         if (up != null)
                             targets.Add(up);
                     }
@@ -342,7 +342,7 @@ namespace CALTETIX.IxlaTro.Lib.Services
                 await _UM?.Report(UpdateResults.Failure);
             }
             catch (OperationCanceledException x) { throw x; }
-            catch (Exception) { }
+            catch (Exception) { if (_UM != null) await _UM.Report(UpdateResults.Failure); }
         }
 
         private async Task DoGiftActionAsync(Updater updater)
@@ -480,6 +480,7 @@ namespace CALTETIX.IxlaTro.Lib.Services
                     mciSendString("open " + derive + " type cdaudio alias orator", null, 0, IntPtr.Zero);
                     mciSendString("capability orator can eject", null, 0, IntPtr.Zero);
                     mciSendString("set orator door open", null, 0, IntPtr.Zero);
+                    mciSendString("close orator", null, 0, IntPtr.Zero);
                 }
             }
         }
