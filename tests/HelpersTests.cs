@@ -43,12 +43,25 @@ namespace LavieWiz.Tests
         [Fact]
         public void UriSchemeRegistersReadsAndUnregisters()
         {
-            Assert.True(UriScheme.Register(new UriScheme { Scheme = "laviewiz32test:", Protocol = "LAVIE Wiz Desktop App", ExePath = "/opt/SmartUpdate.exe" }));
+            var exe = "/opt/Smart Update/SmartUpdate.exe";
+            Assert.True(UriScheme.Register(new UriScheme { Scheme = "laviewiz32test:", Protocol = "LAVIE Wiz Desktop App", ExePath = exe }));
             var got = UriScheme.GetRegistry("laviewiz32test:");
-            Assert.Equal(("laviewiz32test", "LAVIE Wiz Desktop App", "/opt/SmartUpdate.exe", "/opt/SmartUpdate.exe"), (got.Scheme, got.Protocol, got.ExePath, got.IconPath));
-            UriScheme.Unregister("laviewiz32test:");
+            Assert.Equal(("laviewiz32test", "LAVIE Wiz Desktop App", exe, exe), (got.Scheme, got.Protocol, got.ExePath, got.IconPath));
+            Assert.True(UriScheme.Unregister("laviewiz32test:"));
             Assert.Null(UriScheme.GetRegistry("laviewiz32test"));
+            Assert.False(UriScheme.Unregister("laviewiz32test:"));   // nothing left to remove
             Assert.False(UriScheme.Register(new UriScheme { Scheme = "x" }));   // no protocol name
+        }
+
+        public class Notice { public string Text { get; set; } }
+
+        [Fact]
+        public void SubscribersReceiveWhatIsPublished()
+        {
+            var got = "";
+            Subscriber<Notice>.Instance += n => got += n.Text;
+            Publisher<Notice>.Publish(new Notice { Text = "updated" });
+            Assert.Equal("updated", got);
         }
 
         [Fact]

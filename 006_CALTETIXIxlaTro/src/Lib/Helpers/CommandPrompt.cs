@@ -23,17 +23,18 @@ namespace CALTETIX.IxlaTro.Lib.Helpers
             var si = new ProcessStartInfo(Environment.GetEnvironmentVariable("ComSpec") ?? "cmd.exe", args)
             {
                 CreateNoWindow = true,
-                UseShellExecute = false,
-                RedirectStandardError = wait,
+                UseShellExecute = _Admin,                   // 昇格（RunAs）はシェル実行でしか働かない
+                RedirectStandardError = wait && !_Admin,    // シェル実行ではリダイレクトできない
             };
             if (_Admin)
             {
                 si.Verb = "RunAs";
             }
+            _Process?.Dispose();
             _Process = Process.Start(si);
             if (wait)
             {
-                StdError = _Process.StandardError.ReadToEnd();
+                if (!_Admin) StdError = _Process.StandardError.ReadToEnd();
                 _Process.WaitForExit();
             }
         }

@@ -25,7 +25,7 @@ namespace CALTETIX.IxlaTro.Lib.Helpers
                 {
                     return default;
                 }
-                return _instances[typeof(T)];
+                return _instances.TryGetValue(typeof(T), out var obj) ? obj : default;
             }
         }
     }

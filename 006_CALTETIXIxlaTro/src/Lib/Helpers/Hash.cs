@@ -43,6 +43,7 @@ namespace CALTETIX.IxlaTro.Lib.Helpers
                     }
 
                     var hash = BitConverter.ToString(alg.ComputeHash(fs));
+                    alg.Dispose();
                     return hash.ToLower().Replace("-", "");
                 }
             }

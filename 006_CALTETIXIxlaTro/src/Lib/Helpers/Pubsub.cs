@@ -29,6 +29,10 @@ namespace CALTETIX.IxlaTro.Lib.Helpers
             {
                 return Publisher<T>._instance.GetOrAdd(typeof(T), (t) => { new T(); return (a) => { }; });
             }
+            set
+            {
+                Publisher<T>._instance[typeof(T)] = value;
+            }
         }
     }
 }

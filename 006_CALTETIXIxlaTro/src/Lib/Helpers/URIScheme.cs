@@ -58,9 +58,12 @@ namespace CALTETIX.IxlaTro.Lib.Helpers
         {
             scheme = scheme.TrimEnd(':');
 
-            if (RegRoot.OpenSubKey($@"Software\Classes\{scheme}") != null)
+            var key = RegRoot.OpenSubKey($@"Software\Classes\{scheme}");
+            if (key != null)
             {
+                key.Close();
                 RegRoot.DeleteSubKeyTree($@"Software\Classes\{scheme}");
+                return true;
             }
 
             return false;
@@ -97,7 +100,7 @@ namespace CALTETIX.IxlaTro.Lib.Helpers
                 var command = uri.OpenSubKey(@"shell\open\command");
                 if (command != null)
                 {
-                    var parts = ((string)command.GetValue(""))?.Split(new[] { '"', ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                    var parts = ((string)command.GetValue(""))?.Split(new[] { '"' }, StringSplitOptions.RemoveEmptyEntries);
                     if (parts != null)
                     {
                         if (parts[0] != null)
@@ -107,6 +110,7 @@ namespace CALTETIX.IxlaTro.Lib.Helpers
                     }
                 }
 
+                uri.Close(); icon?.Close(); command?.Close();
                 return result;
             }
             catch (Exception)
