@@ -140,7 +140,7 @@ namespace LavieWiz.Tests
         }
 
         [Fact]
-        public void AFailedCopyRestoresTheBackup()
+        public void AFailedCopyOrResultRestoresTheBackup()
         {
             Agreed();
             InstallOldCore();
@@ -155,6 +155,23 @@ namespace LavieWiz.Tests
             {
                 Process.Start("chattr", $"-i \"{Path.GetDirectoryName(Core)}\"").WaitForExit();
             }
+            Assert.Equal("old core", File.ReadAllText(Core));
+            Assert.False(File.Exists(Calls));
+
+            // the server cannot confirm the result: the backup comes back too
+            DirectoryEx.Clean(Path.GetDirectoryName(LoaderFolder));     // the self-updater looked up and downloaded before
+            File.WriteAllText(XmlLookupSelfUpdater.DownloadPath, File.ReadAllText(Path.Combine(_Server.Data, "SelfUpdater.xml")));
+            File.Copy(Path.Combine(_Server.Data, "files", "LavieWizCore.zip"), Path.Combine(APISettings.Instance.LoaderDownloadFolder, "LavieWizCore.zip"));
+            File.WriteAllText(Path.Combine(_Server.Data, "unavailable"), "");
+            try
+            {
+                Loader();
+            }
+            finally
+            {
+                File.Delete(Path.Combine(_Server.Data, "unavailable"));
+            }
+            Assert.Contains("/rest/queryResult/20120423/L3300/", _Server.Requests);
             Assert.Equal("old core", File.ReadAllText(Core));
             Assert.False(File.Exists(Calls));
         }

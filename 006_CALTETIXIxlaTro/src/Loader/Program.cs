@@ -145,6 +145,7 @@ namespace CALTETIX.IxlaTro.Loader
                 }
                 catch (Exception)
                 {
+                    Environment.Exit(-1);   // 昇格できなければ、権限なしで続けない
                 }
                 return false;
             }

@@ -30,7 +30,7 @@ namespace CALTETIX.IxlaTro.Toast.Theme
                 BGImageS.Visibility = Visibility.Visible;
                 BGImageL.Visibility = Visibility.Hidden;
                 this.Height = 120;
-                ToastComment.MaxHeight = (titleHeight == 1) ? 68 : 48; // タイトルが2行なら、コメントは最大2行にする
+                ToastComment.MaxHeight = (titleHeight <= 1) ? 68 : 48; // タイトルが2行なら、コメントは最大2行にする
             }
         }
     }

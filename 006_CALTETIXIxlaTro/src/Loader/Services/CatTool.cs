@@ -29,6 +29,13 @@ namespace CALTETIX.IxlaTro.Loader.Services
                 uint dwFlags
                 );
 
+            [DllImport("Wintrust.dll", EntryPoint = "CryptCATAdminReleaseCatalogContext")]
+            public static extern bool CryptCATAdminReleaseCatalogContext(
+                IntPtr hCatAdmin,
+                IntPtr hCatInfo,
+                uint dwFlags
+                );
+
             [DllImport("Wintrust.dll", EntryPoint = "CryptCATAdminRemoveCatalog", CharSet = CharSet.Unicode)]
             public static extern bool CryptCATAdminRemoveCatalog(
                 IntPtr hCatAdmin,
@@ -52,7 +59,9 @@ namespace CALTETIX.IxlaTro.Loader.Services
                 Guid g = new Guid(driverActionVerifyGuid);
                 if (!NativeMethods.CryptCATAdminAcquireContext(out catAdmin, ref g, 0)) { return false; }
 
-                if (NativeMethods.CryptCATAdminAddCatalog(catAdmin, catPath, Path.GetFileName(catPath), 0) == IntPtr.Zero) { return false; }
+                var catInfo = NativeMethods.CryptCATAdminAddCatalog(catAdmin, catPath, Path.GetFileName(catPath), 0);
+                if (catInfo == IntPtr.Zero) { return false; }
+                NativeMethods.CryptCATAdminReleaseCatalogContext(catAdmin, catInfo, 0);
 
                 //成功
             }

@@ -136,6 +136,10 @@ namespace CALTETIX.IxlaTro.Loader.Services
                         //ドライバーインストールする
                         LaunchAsync("-install");
                     }
+                    else if (backup)
+                    {
+                        Restore(InstallFolder);
+                    }
                     await LaunchUriAsync();
                 }
                 catch (Exception)
