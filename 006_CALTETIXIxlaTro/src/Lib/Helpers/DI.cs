@@ -21,10 +21,6 @@ namespace CALTETIX.IxlaTro.Lib.Helpers
         {
             get
             {
-                if(!_instances.Keys.Contains(typeof(T)))
-                {
-                    return default;
-                }
                 return _instances.TryGetValue(typeof(T), out var obj) ? obj : default;
             }
         }
