@@ -57,7 +57,7 @@ namespace CALTETIX.IxlaTro
         /// </summary>
         public const string COREURISCHEME = "laviewiz32:";
 
-        public const string OCREURIPROTOCOL = "LAVIE Wiz Desktop App";
+        public const string COREURIPROTOCOL = "LAVIE Wiz Desktop App";
 
 #endregion
 
@@ -129,7 +129,7 @@ namespace CALTETIX.IxlaTro
         /// <summary>
         /// 本体アプリスタートアップ用
         /// </summary>
-        public const string SARTERREGISTRYNAME = "LAVIE Wiz Starter";
+        public const string STARTERREGISTRYNAME = "LAVIE Wiz Starter";
         #endregion
 
         #region アプリ間通信用のオブジェクト（SU連携）
@@ -194,11 +194,11 @@ namespace CALTETIX.IxlaTro
         /// <summary>
         /// 本体アップデータログファイル名
         /// </summary>
-        public const string SETTTINGS_UPDATER_LOG = @"mlcore.updater.log";
+        public const string SETTINGS_UPDATER_LOG = @"mlcore.updater.log";
         /// <summary>
         /// 更新箇所アップデータログファイル名
         /// </summary>
-        public const string SETTTINGS_UPDATER_USER_LOG = @"mlcore.updater.log";
+        public const string SETTINGS_UPDATER_USER_LOG = @"mlcore.updater.log";
         /// <summary>
         /// ギフトアップデータログファイル名
         /// </summary>
@@ -353,7 +353,7 @@ namespace CALTETIX.IxlaTro
         /// <summary>
         /// module
         /// </summary>
-        public const string ANALITYCS_ModuleName = @"mlanalyticsswitch.exe";
+        public const string ANALYTICS_ModuleName = @"mlanalyticsswitch.exe";
         #endregion
 
         #region 利用に関する同意確認

@@ -13,7 +13,7 @@ namespace CALTETIX.IxlaTro
         public const string COREASSEMBLYNAME = "SmartUpdate";
         public const string COREEXEFILE = "SmartUpdate.exe";
         public const string COREURISCHEME = "laviewiz32:";
-        public const string OCREURIPROTOCOL = "LAVIE Wiz Desktop App";
+        public const string COREURIPROTOCOL = "LAVIE Wiz Desktop App";
         public const string CORESEMAPHORENAME = "7BBAE606-3D3A-40AA-85BE-D818AF6B7DBF-lavie-wiz-core";
         public const string SHORTCUTNAME = "LAVIE Wiz ヘルプ";
         public const string TOASTAUMID = "CALTETIX.IxlaTro.Core.1.0.0";
@@ -21,7 +21,7 @@ namespace CALTETIX.IxlaTro
         public const string NOTIFY_ICON_NAME = "LAVIE Wiz";
         public const string HELP_URI = "https://help.swservice.example/help/3.3/index.html";
         public const string LOADERSTATUSCODE = "LoaderStatusCode";
-        public const string SARTERREGISTRYNAME = "LAVIE Wiz Starter";
+        public const string STARTERREGISTRYNAME = "LAVIE Wiz Starter";
 
         public const string UIBRIDGEAPPSERVICE = "BridgeAppService";
         public const string UIURI_PAGE_GIFT = "Gift";
@@ -34,8 +34,8 @@ namespace CALTETIX.IxlaTro
 
         public const string SETTINGS_CORE_CONFIG = "mlcore.config";
         public const string SETTINGS_CORE_USER = "mlcore.user";
-        public const string SETTTINGS_UPDATER_LOG = "mlcore.updater.log";
-        public const string SETTTINGS_UPDATER_USER_LOG = "mlcore.updater.log";
+        public const string SETTINGS_UPDATER_LOG = "mlcore.updater.log";
+        public const string SETTINGS_UPDATER_USER_LOG = "mlcore.updater.log";
         public const string SETTINGS_GIFT_APP_LOG = "mlcore.gift.log";
         public const string SETTINGS_GIFT_USER_LOG = "mlcore.gift.log";
         public const string SETTINGS_TIMER_GET_PROFILE = "mlcore.timer.profile";
@@ -86,7 +86,7 @@ namespace CALTETIX.IxlaTro
         /// Dependency Library整合性チェック用フォルダ名
         /// </summary>
         public const string PACKAGE_HashFolder = "{5CBA7FDF-1350-4B3F-927B-DF2FC99F782C}";
-        public const string ANALITYCS_ModuleName = @"mlanalyticsswitch.exe";
+        public const string ANALYTICS_ModuleName = @"mlanalyticsswitch.exe";
         #endregion
 
 

@@ -44,7 +44,7 @@ namespace CALTETIX.IxlaTro.Loader
                             Environment.Exit(-1);
                         }
                     }
-                    service.ShuedownCore();
+                    service.ShutdownCore();
 
                     switch (mode)
                     {
@@ -77,12 +77,12 @@ namespace CALTETIX.IxlaTro.Loader
 
                             AsyncHelper.RunSync(async () =>
                             {
-                                var checkeing = !await service.CheckUpdate();
-                                if (!checkeing)
+                                var skipInstall = !await service.CheckUpdate();
+                                if (!skipInstall)
                                 {
-                                    checkeing = !await service.Download();
+                                    skipInstall = !await service.Download();
                                 }
-                                if (checkeing || !(eula is not null))
+                                if (skipInstall || !(eula is not null))
                                 {
                                     await service.LaunchUriAsync(LavieWizConfig.COREURISCHEME);
                                     Environment.Exit(0);

@@ -110,9 +110,9 @@ namespace CALTETIX.IxlaTro.Toast
         /// <summary>
         /// テキストを描画するのに必要な幅を返す(単位は Device Independent Pixel = 1/96 inch 相当の幅)
         /// </summary>
-        protected double TextWidth(string text,  Typeface typefoce, double fontsize)
+        protected double TextWidth(string text,  Typeface typeface, double fontsize)
         {
-            FormattedText formatted = new FormattedText(text, CultureInfo.CurrentCulture, FlowDirection.LeftToRight, typefoce, fontsize, Brushes.Black);
+            FormattedText formatted = new FormattedText(text, CultureInfo.CurrentCulture, FlowDirection.LeftToRight, typeface, fontsize, Brushes.Black);
             return formatted.Width;
         }
 

@@ -428,7 +428,7 @@ namespace CALTETIX.IxlaTro.WebApi
 
                 if (!await Connecting(activate))
                 {
-                    throw new NoConnectionExcption();
+                    throw new NoConnectionException();
                 }
 
                 var json = JsonConvert.SerializeObject(packet);
@@ -603,7 +603,7 @@ namespace CALTETIX.IxlaTro.WebApi
 
     }
 
-    public class NoConnectionExcption : Exception
+    public class NoConnectionException : Exception
     {
     }
 }

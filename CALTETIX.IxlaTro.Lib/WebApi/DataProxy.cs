@@ -21,7 +21,7 @@ namespace CALTETIX.IxlaTro.WebApi
     }
 
     /// <summary>
-    /// 更新処理側のハブ（WevSocketProxyUrl へ接続し、切断されたら繋ぎ直す）
+    /// 更新処理側のハブ（WebSocketProxyUrl へ接続し、切断されたら繋ぎ直す）
     /// </summary>
     public class DataHubProxy : UpdateOperator<ClientWebSocket>
     {
@@ -57,7 +57,7 @@ namespace CALTETIX.IxlaTro.WebApi
 
                     if (Socket.State != WebSocketState.Open)
                     {
-                        await Socket.ConnectAsync(new Uri(WebApiConfig.WevSocketProxyUrl), CancellationToken.None);
+                        await Socket.ConnectAsync(new Uri(WebApiConfig.WebSocketProxyUrl), CancellationToken.None);
                     }
 
                     StartMonitor();

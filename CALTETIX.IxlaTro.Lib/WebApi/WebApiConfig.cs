@@ -11,7 +11,7 @@ namespace CALTETIX.IxlaTro.WebApi
 
         public const string WebApiUrl = "http://localhost:7213/laviewiz/";
         public const string WebSocketUrl = "ws://localhost:7213/laviewiz/";
-        public const string WevSocketProxyUrl = "ws://localhost:7213/laviewiz/proxy";
+        public const string WebSocketProxyUrl = "ws://localhost:7213/laviewiz/proxy";
 
         public const int ReceiveChunkSize = 4096;
         public const int SendChunkSize = 4096;

@@ -31,7 +31,7 @@ namespace CALTETIX.IxlaTro.Loader.Services
 
                 var apiBase = new APIBase
                 {
-                    Uri = _Settings.Host + @"/" + _Settings.LokkupSelfUpdaterURL + @"/" + _Settings.LoaderVersion + @"/" + lane + @"/" + euId + @"/" + _WMI.lang + @"/" + "?1=" + ExeVersion + @"/",
+                    Uri = _Settings.Host + @"/" + _Settings.LookupSelfUpdaterURL + @"/" + _Settings.LoaderVersion + @"/" + lane + @"/" + euId + @"/" + _WMI.lang + @"/" + "?1=" + ExeVersion + @"/",
                     DownloadPath = System.IO.Path.Combine(_Settings.LoaderXmlOutputDir, _Settings.LookupSelfUpdaterXML)
                 };
 

@@ -311,7 +311,7 @@ namespace CALTETIX.IxlaTro.Loader.Services
         ///                           (Singleton化できなかった)
         /// 稼働中のCoreを強制終了させる必要が出た。
         /// </summary>
-        public void ShuedownCore()
+        public void ShutdownCore()
         {
             try
             {

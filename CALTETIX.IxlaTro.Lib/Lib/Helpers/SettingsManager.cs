@@ -39,11 +39,11 @@ namespace CALTETIX.IxlaTro.Lib.Helpers
         /// </summary>
         public class Registration
             {
-            private const string _FileExtention = ".settings.json";
+            private const string _FileExtension = ".settings.json";
 
             public string _FileName { get; set; }
             public AppConfig.SpecialFolder _Folder { get; set; }
-            public string _Path => Path.Combine(AppConfig.Instance[_Folder], this._FileName + _FileExtention);
+            public string _Path => Path.Combine(AppConfig.Instance[_Folder], this._FileName + _FileExtension);
 
             public bool _IsReadOnly { get; set; }
 

@@ -21,7 +21,7 @@ namespace CALTETIX.IxlaTro.Lib.Models
         public string LookupLavieGiftURL => LavieWizConfig.API_URL_LookupLavieGift;
         public string QueryResultURL => LavieWizConfig.API_URL_QueryResult;
         public string QueryResultGiftURL => LavieWizConfig.API_URL_QueryResultGift;
-        public string LokkupSelfUpdaterURL => LavieWizConfig.API_URL_LookupSelfUpdater;
+        public string LookupSelfUpdaterURL => LavieWizConfig.API_URL_LookupSelfUpdater;
         public string LoaderVersion => LavieWizConfig.API_LOADER_VERSION;
 
         public string LookupUpdaterXML => LavieWizConfig.API_XML_LookupUpdater;

@@ -73,7 +73,7 @@ namespace CALTETIX.IxlaTro.Lib.Services
             if (command.Contains("suunzip.exe"))
             {
                 const int ZIPFILE = 0;
-                const int ZIPDISTINATION = 1;
+                const int ZIPDESTINATION = 1;
 
                 var arg = para.Split(new string[] { " " }, StringSplitOptions.RemoveEmptyEntries);
                 if (arg.Length == 0)
@@ -89,12 +89,12 @@ namespace CALTETIX.IxlaTro.Lib.Services
                 var dstpath = string.Empty;
                 if (arg.Length > 1)
                 {
-                    arg[ZIPDISTINATION] = arg[ZIPDISTINATION].Replace("\"", string.Empty);
-                    if (arg[ZIPDISTINATION].StartsWith("\\"))
+                    arg[ZIPDESTINATION] = arg[ZIPDESTINATION].Replace("\"", string.Empty);
+                    if (arg[ZIPDESTINATION].StartsWith("\\"))
                     {
-                        arg[ZIPDISTINATION] = arg[ZIPDISTINATION].Substring(1);
+                        arg[ZIPDESTINATION] = arg[ZIPDESTINATION].Substring(1);
                     }
-                    dstpath = Path.Combine(dirInfo.FullName, arg[ZIPDISTINATION]);
+                    dstpath = Path.Combine(dirInfo.FullName, arg[ZIPDESTINATION]);
                 }
                 else
                 {

@@ -41,10 +41,10 @@ namespace CALTETIX.IxlaTro.Lib.Services
 
         public NetworkMonitor()
         {
-            NetworkChange.NetworkAvailabilityChanged += OnNetworChanged;
+            NetworkChange.NetworkAvailabilityChanged += OnNetworkChanged;
         }
 
-        private void OnNetworChanged(object sender, NetworkAvailabilityEventArgs e)
+        private void OnNetworkChanged(object sender, NetworkAvailabilityEventArgs e)
         {
             try
             {
@@ -57,7 +57,7 @@ namespace CALTETIX.IxlaTro.Lib.Services
 
         public void Dispose()
         {
-            NetworkChange.NetworkAvailabilityChanged -=  OnNetworChanged;
+            NetworkChange.NetworkAvailabilityChanged -=  OnNetworkChanged;
         }
     }
 }

@@ -470,14 +470,14 @@ namespace CALTETIX.IxlaTro.Lib.Services
             // Enumerate all drives
             string[] drives = Environment.GetLogicalDrives();
 
-            foreach (string derive in drives)
+            foreach (string drive in drives)
             {
                 //Check if it is a CD drive
-                DriveInfo driveInfo = new DriveInfo(derive);
+                DriveInfo driveInfo = new DriveInfo(drive);
                 if (driveInfo.DriveType == DriveType.CDRom)
                 {
                     //Open Door CD Drive
-                    mciSendString("open " + derive + " type cdaudio alias orator", null, 0, IntPtr.Zero);
+                    mciSendString("open " + drive + " type cdaudio alias orator", null, 0, IntPtr.Zero);
                     mciSendString("capability orator can eject", null, 0, IntPtr.Zero);
                     mciSendString("set orator door open", null, 0, IntPtr.Zero);
                     mciSendString("close orator", null, 0, IntPtr.Zero);
