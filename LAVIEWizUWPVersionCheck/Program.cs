@@ -21,16 +21,16 @@ namespace LAVIEWizUWPVersionCheck
             {
                 for (int i = 0; i < Dirs.Count(); i++)
                 {
-                    string[] Ary = Dirs[i].Split('_');
-                    int[] AVersionArray = Ary[1].Split('.').Select(int.Parse).ToArray();
-                    int[] BVersionArray = VersionString.Split('.').Select(int.Parse).ToArray();
-                    for (int j = 0; j < BVersionArray.Count(); j++)
+                    string[] NameParts = Dirs[i].Split('_');
+                    int[] PackageVersion = NameParts[1].Split('.').Select(int.Parse).ToArray();
+                    int[] NewestVersion = VersionString.Split('.').Select(int.Parse).ToArray();
+                    for (int j = 0; j < NewestVersion.Count(); j++)
                     {
-                        int x = BVersionArray[j];
-                        int y = AVersionArray[j];
+                        int x = NewestVersion[j];
+                        int y = PackageVersion[j];
                         if (x < y)
                         {
-                            VersionString = Ary[1];
+                            VersionString = NameParts[1];
                             break;
                         }
                         else if (x > y)

@@ -13,9 +13,9 @@ namespace Update3200
         static void Main(string[] args)
         {
             Directory.SetCurrentDirectory("check");
-            var cprocess = Process.Start("LAVIEWizUWPVersionCheck.exe");
-            cprocess.WaitForExit(5 * 60 * 1000);
-            if (cprocess.HasExited && cprocess.ExitCode.ToString() == "1")
+            var checkprocess = Process.Start("LAVIEWizUWPVersionCheck.exe");
+            checkprocess.WaitForExit(5 * 60 * 1000);
+            if (checkprocess.HasExited && checkprocess.ExitCode.ToString() == "1")
             {
                 var names = new List<string>
                 {
@@ -25,8 +25,8 @@ namespace Update3200
                 killprocess.ForEach(y => { y.Kill(); });
                 Directory.SetCurrentDirectory("..");
                 Directory.SetCurrentDirectory("uninstaller");
-                var pro1 = Process.Start("LavieDlSilentUninstall.exe");
-                pro1.WaitForExit(5 * 60 * 1000);
+                var uninstallerprocess = Process.Start("LavieDlSilentUninstall.exe");
+                uninstallerprocess.WaitForExit(5 * 60 * 1000);
                 Thread.Sleep(5000);
                 Directory.SetCurrentDirectory("..");
                 Directory.SetCurrentDirectory("installer");

@@ -110,8 +110,8 @@ namespace setup_SmartUpdate_211Q
             CopySetupAndDummyFile(sourcepath, targetfolder);
 
             //Lavie Wiz Installerの起動に必要な root直下にあるファイルとフォルダのコピー
-            CopyLavieWizInstaller1(sourcepath, targetfolder);
-            CopyLavieWizInstaller2(sourcepath, targetfolder);
+            CopyLavieWizInstallerFolders(sourcepath, targetfolder);
+            CopyLavieWizInstallerFiles(sourcepath, targetfolder);
         }
 
         static void CopySetupAndDummyFile(string sourcepath, string targetfolder)
@@ -203,7 +203,7 @@ namespace setup_SmartUpdate_211Q
             proc.Close();
         }
 
-        static void CopyLavieWizInstaller1(string sourcepath, string targetfolder)
+        static void CopyLavieWizInstallerFolders(string sourcepath, string targetfolder)
         {
             //時間を求めて、ログファイルに付加
             string date_time = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + " ";
@@ -260,7 +260,7 @@ namespace setup_SmartUpdate_211Q
             proc.Close();
         }
 
-        static void CopyLavieWizInstaller2(string sourcepath, string targetfolder)
+        static void CopyLavieWizInstallerFiles(string sourcepath, string targetfolder)
         {
             //時間を求めて、ログファイルに付加
             string date_time = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + " ";
@@ -276,27 +276,27 @@ namespace setup_SmartUpdate_211Q
             string dirName = @"CommonAppData\CALTETIX\Lavie Wiz Installer";
             string[] fileList = Directory.GetFiles(sourcepath + "\\" + dirName, "*", SearchOption.TopDirectoryOnly);
 
-            string[] fileList2 = new string[fileList.Length];
+            string[] quotedFileList = new string[fileList.Length];
 
             for (int i = 0; i < fileList.Length; i++ )
             {
                 File.AppendAllText(sourcepath + "\\" + "log" + "\\" + "filelist.txt", fileList[i] + "\n");
 
-                fileList2[i] = "\"" + sourcepath + "\"" + fileList[i].Substring(sourcepath.Length).Replace(@"Lavie Wiz Installer", "\"Lavie Wiz Installer\"");
+                quotedFileList[i] = "\"" + sourcepath + "\"" + fileList[i].Substring(sourcepath.Length).Replace(@"Lavie Wiz Installer", "\"Lavie Wiz Installer\"");
 
-                File.AppendAllText(sourcepath + "\\" + "log" + "\\" + "filepathlist.txt", fileList2[i] + "\n");
+                File.AppendAllText(sourcepath + "\\" + "log" + "\\" + "filepathlist.txt", quotedFileList[i] + "\n");
             }
 
             proc.StartInfo.FileName = "xcopy";
 
             dirName = "CommonAppData\\CALTETIX\\\"Lavie Wiz Installer\"\\";
 
-            for (int i = 0; i < fileList2.Length; i++)
+            for (int i = 0; i < quotedFileList.Length; i++)
             {
-                proc.StartInfo.Arguments = fileList2[i] + " " + targetfolder + "\\" + dirName + "\\ /i /h /y /r ";
+                proc.StartInfo.Arguments = quotedFileList[i] + " " + targetfolder + "\\" + dirName + "\\ /i /h /y /r ";
 
                 //処理の進捗をログに出力
-                File.AppendAllText(sourcepath + "\\" + "log" + "\\" + "execlog.txt", date_time + "xcopy " + fileList2[i] + " " + targetfolder + "\\" + dirName + "\\ /i /h /y /r \n");
+                File.AppendAllText(sourcepath + "\\" + "log" + "\\" + "execlog.txt", date_time + "xcopy " + quotedFileList[i] + " " + targetfolder + "\\" + dirName + "\\ /i /h /y /r \n");
 
                 proc.Start();
 
@@ -308,7 +308,7 @@ namespace setup_SmartUpdate_211Q
                 {
                     string cmdlog = proc.StandardError.ReadToEnd();
 
-                    File.AppendAllText(sourcepath + "\\" + "log" + "\\" + "errorlog.txt", date_time + " " + fileList2[i] + cmdlog + "\n");
+                    File.AppendAllText(sourcepath + "\\" + "log" + "\\" + "errorlog.txt", date_time + " " + quotedFileList[i] + cmdlog + "\n");
                 }
             }
 

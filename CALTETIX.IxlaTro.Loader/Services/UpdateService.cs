@@ -134,7 +134,7 @@ namespace CALTETIX.IxlaTro.Loader.Services
                         // 信頼するカタログに登録して回避を図る ※詳細はプロジェクトドキュメント参照
                         CatTool.AddCatalog(Path.Combine(InstallFolder, "LAVIE-Wiz-Dependency-Library.cat"));
                         //ドライバーインストールする
-                        LaunchAsync("-install");
+                        Launch("-install");
                     }
                     else if (backup)
                     {
@@ -186,7 +186,7 @@ namespace CALTETIX.IxlaTro.Loader.Services
         {
             CatTool.RemoveCatalog("LAVIE-Wiz-Dependency-Library.cat");	// [2021/10/1 task2278] 削除漏れ対応
 
-            LaunchAsync("-uninstall");
+            Launch("-uninstall");
             DirectoryEx.Delete(InstallFolder, false);
         }
 
@@ -270,7 +270,7 @@ namespace CALTETIX.IxlaTro.Loader.Services
             }
             return success;
         }
-        public void LaunchAsync(string arg = "")
+        public void Launch(string arg = "")
         {
             var si = new ProcessStartInfo();
             si.FileName = AppConfig.Instance["Core"].Path;

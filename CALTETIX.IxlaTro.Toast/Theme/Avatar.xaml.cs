@@ -16,9 +16,9 @@ namespace CALTETIX.IxlaTro.Toast.Theme
         {
             base.SetWindowSize();
             TextBlockWidth = ToastComment.ActualWidth;
-            int titleHeight = TitleLines;
-            int commentHeight = CommentLines;
-            if (titleHeight + commentHeight > 4) // コメントが2行まで表示する
+            int titleLines = TitleLines;
+            int commentLines = CommentLines;
+            if (titleLines + commentLines > 4) // コメントが2行まで表示する
             {
                 BGImageS.Visibility = Visibility.Hidden;
                 BGImageL.Visibility = Visibility.Visible;

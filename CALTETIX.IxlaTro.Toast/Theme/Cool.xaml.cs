@@ -16,9 +16,9 @@ namespace CALTETIX.IxlaTro.Toast.Theme
             base.SetWindowSize();
 
             TextBlockWidth = ToastComment.ActualWidth;
-            int titleHeight = TitleLines;
-            int commentHeight = CommentLines;
-            if (titleHeight + commentHeight > 4) // コメントが2行まで表示する
+            int titleLines = TitleLines;
+            int commentLines = CommentLines;
+            if (titleLines + commentLines > 4) // コメントが2行まで表示する
             {
                 BGImageS.Visibility = Visibility.Hidden;
                 BGImageL.Visibility = Visibility.Visible;
@@ -30,7 +30,7 @@ namespace CALTETIX.IxlaTro.Toast.Theme
                 BGImageS.Visibility = Visibility.Visible;
                 BGImageL.Visibility = Visibility.Hidden;
                 this.Height = 120;
-                ToastComment.MaxHeight = (titleHeight <= 1) ? 68 : 48; // タイトルが2行なら、コメントは最大2行にする
+                ToastComment.MaxHeight = (titleLines <= 1) ? 68 : 48; // タイトルが2行なら、コメントは最大2行にする
             }
         }
     }

@@ -124,7 +124,7 @@ namespace CALTETIX.IxlaTro.Core.Services
             _UIS = UpdateInfoService.Instance;
 
             _NM = NetworkMonitor.Instance;
-            _NM.Register(NetworkMonitorAsync);
+            _NM.Register(OnNetworkChanged);
 
             InitNetworkMonitor();
         }
@@ -369,7 +369,7 @@ namespace CALTETIX.IxlaTro.Core.Services
         /// <summary>
         /// ネットワーク監視の登録メソッド
         /// </summary>
-        private void NetworkMonitorAsync(bool act)
+        private void OnNetworkChanged(bool act)
         {
             try
             {
@@ -388,7 +388,7 @@ namespace CALTETIX.IxlaTro.Core.Services
                 NetDown?.Dispose();
                 NetUp?.Dispose();
 
-                _NM.Unregister(NetworkMonitorAsync);
+                _NM.Unregister(OnNetworkChanged);
             }
             catch (Exception) { }
         }

@@ -66,12 +66,12 @@ namespace CALTETIX.IxlaTro.Core.Services
                     if(up.IsAutoUpdate)
                     {
                         //URL取得
-                        string guid = null;
+                        string description = null;
                         if (up.Links != null)
                             foreach (var link in (List<Link>)up.Links)
                             {
                                 if (link.LinkClass == "Description")
-                                    guid = link.URL;
+                                    description = link.URL;
                             }
 
                         return new UpdaterInfo
@@ -88,7 +88,7 @@ namespace CALTETIX.IxlaTro.Core.Services
                             Category = up.CategoryEnum(),
 
                             Description = up.Description,
-                            TitleLink = guid ?? string.Empty,
+                            TitleLink = description ?? string.Empty,
 
                             CanBackgroundExec = up.CanBackgroundExec,
 
@@ -105,13 +105,13 @@ namespace CALTETIX.IxlaTro.Core.Services
                     else
                     {
                         //URL取得
-                        string guid = null;
+                        string description = null;
                         string manual = null;
                         if (up.Links != null)
                             foreach (var link in (List<Link>)up.Links)
                             {
                                 if (link.LinkClass == "Description")
-                                    guid = link.URL;
+                                    description = link.URL;
                                 if (link.LinkClass == "Manual")
                                     manual = link.URL;
                             }
@@ -129,7 +129,7 @@ namespace CALTETIX.IxlaTro.Core.Services
                             Category = up.CategoryEnum(),
 
                             Description = up.Description,
-                            TitleLink = guid ?? "",
+                            TitleLink = description ?? "",
                             ManualGuidLink = manual ?? "",
 
                             Type = UpdaterTypes.AppManual,

@@ -31,190 +31,190 @@ namespace CALTETIX.IxlaTro.Lib.Services
 
         /// <summary> File system directory that contains administrative tools 
         /// for the current user. </summary>
-        private const int CS_ADMINTOOLS = 0x30;
+        private const int CSIDL_ADMINTOOLS = 0x30;
 
         /// <summary> The file system directory that corresponds to the user's nonlocalized Startup program group. </summary>
-        private const int CS_ALTSTARTUP = 0x1d;
+        private const int CSIDL_ALTSTARTUP = 0x1d;
 
         /// <summary> Application Data folder </summary>
-        private const int CS_APPDATA = 0x1a;
+        private const int CSIDL_APPDATA = 0x1a;
 
         /// <summary> File system directory that acts as a repository for deleted files. </summary>
-        private const int CS_BITBUCKET = 0x0a;
+        private const int CSIDL_BITBUCKET = 0x0a;
 
         /// <summary> The file system directory containing files and folders waiting to be burned to a CD. </summary>
-        private const int CS_CDBURN_AREA = 0x3b;
+        private const int CSIDL_CDBURN_AREA = 0x3b;
 
         /// <summary> The file system directory that contains administrative tools for all users of the computer. </summary>
-        private const int CS_COMMON_ADMINTOOLS = 0x2f;
+        private const int CSIDL_COMMON_ADMINTOOLS = 0x2f;
 
         /// <summary> The file system directory that corresponds to the nonlocalized Startup program group for all users. </summary>
-        private const int CS_COMMON_ALTSTARTUP = 30;
+        private const int CSIDL_COMMON_ALTSTARTUP = 30;
 
         /// <summary> The file system directory that contains application data for all users. </summary>
-        private const int CS_COMMON_APPDATA = 0x23;
+        private const int CSIDL_COMMON_APPDATA = 0x23;
 
         /// <summary> The file system directory that contains files and folders that appear on the desktop for all users. </summary>
-        private const int CS_COMMON_DESKTOPDIRECTORY = 0x19;
+        private const int CSIDL_COMMON_DESKTOPDIRECTORY = 0x19;
 
         /// <summary> The file system directory that contains documents that are common to all users. </summary>
-        private const int CS_COMMON_DOCUMENTS = 0x2e;
+        private const int CSIDL_COMMON_DOCUMENTS = 0x2e;
 
         /// <summary> The file system directory that serves as a common repository for the user's favorite items. </summary>
-        private const int CS_COMMON_FAVORITES = 0x1f;
+        private const int CSIDL_COMMON_FAVORITES = 0x1f;
 
         /// <summary> The file system directory that serves as a repository for music files common to all users. </summary>
-        private const int CS_COMMON_MUSIC = 0x35;
+        private const int CSIDL_COMMON_MUSIC = 0x35;
 
         /// <summary> The file system directory that contains all administrative shortcuts and files associated with obtaining an Original Equipment Manufacturer (OEM) logo for the system. </summary>
-        private const int CS_COMMON_OEM_LINKS = 0x3a;
+        private const int CSIDL_COMMON_OEM_LINKS = 0x3a;
 
         /// <summary> The file system directory that serves as a repository for image files common to all users. </summary>
-        private const int CS_COMMON_PICTURES = 0x36;
+        private const int CSIDL_COMMON_PICTURES = 0x36;
 
         /// <summary> The file system directory that contains the directories for the common program groups that appear on the Start menu for all users. </summary>
-        private const int CS_COMMON_PROGRAMS = 0x17;
+        private const int CSIDL_COMMON_PROGRAMS = 0x17;
 
         /// <summary> The file system directory that contains the programs and folders that appear on the Start menu for all users. </summary>
-        private const int CS_COMMON_STARTMENU = 0x16;
+        private const int CSIDL_COMMON_STARTMENU = 0x16;
 
         /// <summary> The file system directory that contains the programs that appear in the Startup folder for all users. </summary>
-        private const int CS_COMMON_STARTUP = 0x18;
+        private const int CSIDL_COMMON_STARTUP = 0x18;
 
         /// <summary> The file system directory that contains the templates available to all users. </summary>
-        private const int CS_COMMON_TEMPLATES = 0x2d;
+        private const int CSIDL_COMMON_TEMPLATES = 0x2d;
 
         /// <summary> The file system directory that serves as a repository for video files common to all users. </summary>
-        private const int CS_COMMON_VIDEO = 0x37;
+        private const int CSIDL_COMMON_VIDEO = 0x37;
 
         /// <summary> The folder representing other computers in the workgroup. </summary>
-        private const int CS_COMPUTERSNEARME = 0x3d;
+        private const int CSIDL_COMPUTERSNEARME = 0x3d;
 
         /// <summary> The Network Connections folder. </summary>
-        private const int CS_CONNECTIONS = 0x31;
+        private const int CSIDL_CONNECTIONS = 0x31;
 
         /// <summary> The virtual folder that contains icons for the Control Panel applications. </summary>
-        private const int CS_CONTROLS = 3;
+        private const int CSIDL_CONTROLS = 3;
 
         /// <summary> File system directory that serves as a common repository for Internet cookies. </summary>
-        private const int CS_COOKIES = 0x21;
+        private const int CSIDL_COOKIES = 0x21;
 
         /// <summary> The virtual folder representing the Desktop (the root of the namespace). </summary>
-        private const int CS_DESKTOP = 0;
+        private const int CSIDL_DESKTOP = 0;
 
         /// <summary> The file system directory used to physically store file objects on the desktop. </summary>
-        private const int CS_DESKTOPDIRECTORY = 0x10;
+        private const int CSIDL_DESKTOPDIRECTORY = 0x10;
 
         /// <summary> My Computer--the visual representation of the computer that contains drives, the Control Panel, and the Printers folder. </summary>
-        private const int CS_DRIVES = 0x11;
+        private const int CSIDL_DRIVES = 0x11;
 
         /// <summary> The file system directory that serves as a repository for the user's favorite items. </summary>
-        private const int CS_FAVORITES = 6;
+        private const int CSIDL_FAVORITES = 6;
 
         /// <summary> Combine with CSIDL_ value to force folder creation in SHGetFolderPath. </summary>
-        private const int CS_FLAG_CREATE = 0x8000;
+        private const int CSIDL_FLAG_CREATE = 0x8000;
 
         ///<summary> Combine with CSIDL_ value to insure non-verified results in SHGetFolderPath. </summary>
-        private const int CS_FLAG_DONT_VERIFY = 0x4000;
+        private const int CSIDL_FLAG_DONT_VERIFY = 0x4000;
 
         ///<summary> Mask for all CSIDL_FLAG_ values. </summary>
-        private const int CS_FLAG_MASK = 0xff00;
+        private const int CSIDL_FLAG_MASK = 0xff00;
 
         ///<summary> Combine with CSIDL_ value to retrieve the non-aliased folder path. </summary>
-        private const int CS_FLAG_NO_ALIAS = 0x1000;
+        private const int CSIDL_FLAG_NO_ALIAS = 0x1000;
 
         ///<summary> Combine with CSIDL_ value to apply per-user initialization to the folder. </summary>
-        private const int CS_FLAG_PER_USER_INIT = 0x800;
+        private const int CSIDL_FLAG_PER_USER_INIT = 0x800;
 
         ///<summary> A virtual folder that contains fonts. </summary>
-        private const int CS_FONTS = 20;
+        private const int CSIDL_FONTS = 20;
 
         /// <summary> The file system directory that serves as a common repository for Internet history items. </summary>
-        private const int CS_HISTORY = 0x22;
+        private const int CSIDL_HISTORY = 0x22;
 
         /// <summary> Internet Explorer (Version 4.0) The virtual folder representing the Internet </summary>
-        private const int CS_INTERNET = 1;
+        private const int CSIDL_INTERNET = 1;
 
         /// <summary> The file system directory that serves as a common repository for temporary Internet files. </summary>
-        private const int CS_INTERNET_CACHE = 0x20;
+        private const int CSIDL_INTERNET_CACHE = 0x20;
 
         /// <summary> The file system directory that serves as a data repository for local (non-roaming) applications. </summary>
-        private const int CS_LOCAL_APPDATA = 0x1c;
+        private const int CSIDL_LOCAL_APPDATA = 0x1c;
 
         /// <summary> The virtual folder representing the My Documents desktop item. </summary>
-        private const int CS_MYDOCUMENTS = 12;
+        private const int CSIDL_MYDOCUMENTS = 12;
 
         /// <summary> The file system directory that serves as a common repository for music files. </summary>
-        private const int CS_MYMUSIC = 13;
+        private const int CSIDL_MYMUSIC = 13;
 
         /// <summary> The file system directory that serves as a common repository for image files. </summary>
-        private const int CS_MYPICTURES = 0x27;
+        private const int CSIDL_MYPICTURES = 0x27;
 
         /// <summary> The file system directory that serves as a common repository for video files. </summary>
-        private const int CS_MYVIDEO = 14;
+        private const int CSIDL_MYVIDEO = 14;
 
         /// <summary> File system directory containing the link objects that may exist in the My Network Places virtual folder. </summary>
-        private const int CS_NETHOOD = 0x13;
+        private const int CSIDL_NETHOOD = 0x13;
 
         /// <summary> My Network Places, the virtual folder representing the Network Neighborhood, the root of the network namespace hierarchy. </summary>
-        private const int CS_NETWORK = 0x12;
+        private const int CSIDL_NETWORK = 0x12;
 
         /// <summary> File system directory that serves as a common repository for documents. </summary>
-        private const int CS_PERSONAL = 5;
+        private const int CSIDL_PERSONAL = 5;
 
         /// <summary> The virtual folder containing installed printers. </summary>
-        private const int CS_PRINTERS = 4;
+        private const int CSIDL_PRINTERS = 4;
 
         /// <summary> File system directory that contains the link objects that may exist in the Printers virtual folder. </summary>
-        private const int CS_PRINTHOOD = 0x1b;
+        private const int CSIDL_PRINTHOOD = 0x1b;
 
         /// <summary> The user's profile folder. Applications should not create files or folders at this level; they should put their data under the locations referred to by CSIDL_APPDATA or CSIDL_LOCAL_APPDATA. </summary>
-        private const int CS_PROFILE = 0x28;
+        private const int CSIDL_PROFILE = 0x28;
 
         /// <summary> The Program Files folder. </summary>
-        private const int CS_PROGRAM_FILES = 0x26;
+        private const int CSIDL_PROGRAM_FILES = 0x26;
 
         /// <summary> The folder for components that are shared across applications. </summary>
-        private const int CS_PROGRAM_FILES_COMMON = 0x2b;
+        private const int CSIDL_PROGRAM_FILES_COMMON = 0x2b;
 
         /// <summary> The x86 Program Files\Common folder. </summary>
-        private const int CS_PROGRAM_FILES_COMMONX86 = 0x2c;
+        private const int CSIDL_PROGRAM_FILES_COMMONX86 = 0x2c;
 
         /// <summary> The x86 Program Files folder. </summary>
-        private const int CS_PROGRAM_FILESX86 = 0x2a;
+        private const int CSIDL_PROGRAM_FILESX86 = 0x2a;
 
         /// <summary> File system directory that contains the user's program groups (which are also file system directories). </summary>
-        private const int CS_PROGRAMS = 2;
+        private const int CSIDL_PROGRAMS = 2;
 
         /// <summary> The file system directory that contains shortcuts to the user's most recently used documents. </summary>
-        private const int CS_RECENT = 8;
+        private const int CSIDL_RECENT = 8;
 
         /// <summary> The file system directory that contains resource data. </summary>
-        private const int CS_RESOURCES = 0x38;
+        private const int CSIDL_RESOURCES = 0x38;
 
         /// <summary> The file system directory that contains localized resource data. </summary>
-        private const int CS_RESOURCES_LOCALIZED = 0x39;
+        private const int CSIDL_RESOURCES_LOCALIZED = 0x39;
 
         /// <summary> The file system directory that contains Send To menu items. </summary>
-        private const int CS_SENDTO = 9;
+        private const int CSIDL_SENDTO = 9;
 
         /// <summary> File system directory that contains Start menu items. </summary>
-        private const int CS_STARTMENU = 11;
+        private const int CSIDL_STARTMENU = 11;
 
         /// <summary> The file system directory that corresponds to the user's Startup program group in the Start menu. </summary>
-        private const int CS_STARTUP = 7;
+        private const int CSIDL_STARTUP = 7;
 
         /// <summary> The Windows System folder. </summary>
-        private const int CS_SYSTEM = 0x25;
+        private const int CSIDL_SYSTEM = 0x25;
 
         /// <summary> x86 version of SYSTEM. </summary>
-        private const int CS_SYSTEMX86 = 0x29;
+        private const int CSIDL_SYSTEMX86 = 0x29;
 
         /// <summary> File system directory that serves as a common repository for document templates. </summary>
-        private const int CS_TEMPLATES = 0x15;
+        private const int CSIDL_TEMPLATES = 0x15;
 
         /// <summary> The Windows folder. </summary>
-        private const int CS_WINDOWS = 0x24; // GetWindowsDirectory()
+        private const int CSIDL_WINDOWS = 0x24; // GetWindowsDirectory()
 
         [DllImport("shell32.dll")]
         public static extern int SHGetFolderPath(IntPtr hwndOwner, int nFolder, IntPtr hToken, uint dwFlags, StringBuilder pszPath);
@@ -223,26 +223,26 @@ namespace CALTETIX.IxlaTro.Lib.Services
             {"%WORKDIR%", ""},
             {"%ADMINTOOLS%", Environment.GetFolderPath(Environment.SpecialFolder.AdminTools)},
             {"%COMMON_ADMINTOOLS%", Environment.GetFolderPath(Environment.SpecialFolder.CommonAdminTools)},
-            {"%ALTSTARTUP%", GetSpecialFolderPath(CS_ALTSTARTUP)},
-            {"%COMMON_ALTSTARTUP%", GetSpecialFolderPath(CS_COMMON_ALTSTARTUP)}, //not define in Environment
+            {"%ALTSTARTUP%", GetSpecialFolderPath(CSIDL_ALTSTARTUP)},
+            {"%COMMON_ALTSTARTUP%", GetSpecialFolderPath(CSIDL_COMMON_ALTSTARTUP)}, //not define in Environment
             {"%APPDATA%", Environment.GetFolderPath (Environment.SpecialFolder.ApplicationData)},
             {"%COMMON_APPDATA%", Environment.GetFolderPath (Environment.SpecialFolder.CommonApplicationData)},
-            {"%BITBUCKET%", GetSpecialFolderPath(CS_BITBUCKET)},
+            {"%BITBUCKET%", GetSpecialFolderPath(CSIDL_BITBUCKET)},
             {"%CDBURN_AREA%", Environment.GetFolderPath(Environment.SpecialFolder.CDBurning)},
             {"%COMMON_OEM_LINKS%", Environment.GetFolderPath(Environment.SpecialFolder.CommonOemLinks)},
             {"%COMPUTERSNEARME%", Environment.MachineName},
-            {"%CONNECTIONS%", GetSpecialFolderPath(CS_CONNECTIONS)},
-            {"%CONTROLS%", GetSpecialFolderPath(CS_CONTROLS)},
+            {"%CONNECTIONS%", GetSpecialFolderPath(CSIDL_CONNECTIONS)},
+            {"%CONTROLS%", GetSpecialFolderPath(CSIDL_CONTROLS)},
             {"%COOKIES%", Environment.GetFolderPath(Environment.SpecialFolder.Cookies)},
             {"%DESKTOP%", Environment.GetFolderPath(Environment.SpecialFolder.Desktop)},
             {"%DESKTOPDIRECTORY%", Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory)},
             {"%COMMON_DESKTOPDIRECTORY%", Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory)},
-            {"%DRIVES%", GetSpecialFolderPath(CS_DRIVES)},
+            {"%DRIVES%", GetSpecialFolderPath(CSIDL_DRIVES)},
             {"%FAVORITES%", Environment.GetFolderPath(Environment.SpecialFolder.Favorites)},
-            {"%COMMON_FAVORITES%", GetSpecialFolderPath(CS_COMMON_FAVORITES)},
+            {"%COMMON_FAVORITES%", GetSpecialFolderPath(CSIDL_COMMON_FAVORITES)},
             {"%FONTS%", Environment.GetFolderPath(Environment.SpecialFolder.Fonts)},
             {"%HISTORY%", Environment.GetFolderPath(Environment.SpecialFolder.History)},
-            {"%INTERNET%", GetSpecialFolderPath(CS_INTERNET)},
+            {"%INTERNET%", GetSpecialFolderPath(CSIDL_INTERNET)},
             {"%INTERNET_CACHE%", Environment.GetFolderPath(Environment.SpecialFolder.InternetCache)},
             {"%LOCAL_APPDATA%", Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData)},
             {"%MYDOCUMENTS%", Environment.GetFolderPath(Environment.SpecialFolder.Personal)},
@@ -253,12 +253,12 @@ namespace CALTETIX.IxlaTro.Lib.Services
             {"%COMMON_PICTURES%", Environment.GetFolderPath(Environment.SpecialFolder.CommonPictures)},
             {"%MYVIDEO%", Environment.GetFolderPath(Environment.SpecialFolder.MyVideos)},
             {"%COMMON_VIDEO%", Environment.GetFolderPath(Environment.SpecialFolder.CommonVideos)},
-            {"%NETHOOD%", GetSpecialFolderPath(CS_NETHOOD)},
+            {"%NETHOOD%", GetSpecialFolderPath(CSIDL_NETHOOD)},
             {"%NETWORK%", Environment.GetFolderPath(Environment.SpecialFolder.NetworkShortcuts)},
             {"%PERSONAL%", Environment.GetFolderPath(Environment.SpecialFolder.Personal)},
             {"%PRINTERS%", Environment.GetFolderPath(Environment.SpecialFolder.PrinterShortcuts)},
-            {"%PRINTHOOD%", GetSpecialFolderPath(CS_PRINTHOOD)},
-            {"%PROFILE%", GetSpecialFolderPath(CS_PROFILE)},
+            {"%PRINTHOOD%", GetSpecialFolderPath(CSIDL_PRINTHOOD)},
+            {"%PROFILE%", GetSpecialFolderPath(CSIDL_PROFILE)},
             {"%PROGRAM_FILES%", Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles)},
             {"%PROGRAM_FILESX86%", Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86)},
             {"%PROGRAM_FILES_COMMON%", Environment.GetFolderPath(Environment.SpecialFolder.CommonProgramFiles)},
@@ -336,8 +336,8 @@ namespace CALTETIX.IxlaTro.Lib.Services
             string ret = "Win32_ComputerSystem";
             try
             {
-                using (var class1 = new ManagementClass("Win32_ComputerSystem"))
-                using (var instances = class1.GetInstances())
+                using (var computerSystem = new ManagementClass("Win32_ComputerSystem"))
+                using (var instances = computerSystem.GetInstances())
                 foreach (var obj in instances)
                 {
                     if (string.IsNullOrEmpty(manufacturer))
@@ -636,13 +636,13 @@ namespace CALTETIX.IxlaTro.Lib.Services
             {
                 string rootkey = item.RootKey;
                 string section = item.Section;
-                RegistryKey reg1(RegistryKey key)
+                RegistryKey openSubKey(RegistryKey key)
                 {
                     return key.OpenSubKey(section);
 
                 };
 
-                RegistryKey reg2(RegistryHive hive, RegistryKey key)
+                RegistryKey openViewSubKey(RegistryHive hive, RegistryKey key)
                 {
                     if (Environment.Is64BitOperatingSystem)
                     {
@@ -664,34 +664,34 @@ namespace CALTETIX.IxlaTro.Lib.Services
                 switch (rootkey)
                 {
                     case "Users":
-                        mregistry = reg1(Registry.Users);
+                        mregistry = openSubKey(Registry.Users);
                         break;
                     case "HKEY_USERS":
-                        mregistry = reg1(Registry.Users);
+                        mregistry = openSubKey(Registry.Users);
                         break;
                     case "LocalMachine":
-                        mregistry = reg2(RegistryHive.LocalMachine, Registry.LocalMachine);
+                        mregistry = openViewSubKey(RegistryHive.LocalMachine, Registry.LocalMachine);
                         break;
                     case "HKEY_LOCAL_MACHINE":
-                        mregistry = reg2(RegistryHive.LocalMachine, Registry.LocalMachine);
+                        mregistry = openViewSubKey(RegistryHive.LocalMachine, Registry.LocalMachine);
                         break;
                     case "CurrentUser":
-                        mregistry = reg2(RegistryHive.CurrentUser, Registry.CurrentUser);
+                        mregistry = openViewSubKey(RegistryHive.CurrentUser, Registry.CurrentUser);
                         break;
                     case "HKEY_CURRENT_USER":
-                        mregistry = reg2(RegistryHive.CurrentUser, Registry.CurrentUser);
+                        mregistry = openViewSubKey(RegistryHive.CurrentUser, Registry.CurrentUser);
                         break;
                     case "CurrentConfig":
-                        mregistry = reg1(Registry.CurrentConfig);
+                        mregistry = openSubKey(Registry.CurrentConfig);
                         break;
                     case "HKEY_CURRENT_CONFIG":
-                        mregistry = reg1(Registry.CurrentConfig);
+                        mregistry = openSubKey(Registry.CurrentConfig);
                         break;
                     case "ClassesRoot":
-                        mregistry = reg2(RegistryHive.ClassesRoot, Registry.ClassesRoot);
+                        mregistry = openViewSubKey(RegistryHive.ClassesRoot, Registry.ClassesRoot);
                         break;
                     case "HKEY_CLASSES_ROOT":
-                        mregistry = reg2(RegistryHive.ClassesRoot, Registry.ClassesRoot);
+                        mregistry = openViewSubKey(RegistryHive.ClassesRoot, Registry.ClassesRoot);
                         break;
                 }
 
