@@ -82,7 +82,7 @@ namespace CALTETIX.IxlaTro.Loader
                                 {
                                     skipInstall = !await service.Download();
                                 }
-                                if (skipInstall || !(eula is not null))
+                                if (skipInstall || eula is null)
                                 {
                                     await service.LaunchUriAsync(LavieWizConfig.COREURISCHEME);
                                     Environment.Exit(0);

@@ -15,7 +15,7 @@ namespace Update3200
             Directory.SetCurrentDirectory("check");
             var checkprocess = Process.Start("LAVIEWizUWPVersionCheck.exe");
             checkprocess.WaitForExit(5 * 60 * 1000);
-            if (checkprocess.HasExited && checkprocess.ExitCode.ToString() == "1")
+            if (checkprocess.HasExited && checkprocess.ExitCode == 1)
             {
                 var names = new List<string>
                 {

@@ -434,7 +434,7 @@ namespace CALTETIX.IxlaTro.WebApi
                 var json = JsonConvert.SerializeObject(packet);
                 var msgbuf = Encoding.UTF8.GetBytes(json);
 
-                var msgct = (int)Math.Ceiling(msgbuf.Length / 4096d);
+                var msgct = (int)Math.Ceiling(msgbuf.Length / (double)WebApiConfig.SendChunkSize);
                 for (int i = 0; i < msgct; i++)
                 {
                     var offset = WebApiConfig.SendChunkSize * i;
@@ -477,7 +477,7 @@ namespace CALTETIX.IxlaTro.WebApi
             {
                 var msgbuf = Encoding.UTF8.GetBytes(packet);
 
-                var msgct = (int)Math.Ceiling(msgbuf.Length / 4096d);
+                var msgct = (int)Math.Ceiling(msgbuf.Length / (double)WebApiConfig.SendChunkSize);
                 for (int i = 0; i < msgct; i++)
                 {
                     var offset = WebApiConfig.SendChunkSize * i;

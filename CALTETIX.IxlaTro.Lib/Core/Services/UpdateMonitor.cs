@@ -247,7 +247,7 @@ namespace CALTETIX.IxlaTro.Core.Services
 
                     TotalProgress = TotalProgress,
 
-                    Contents = message ?? null,
+                    Contents = message,
                 });
             }
             catch (Exception) { }

@@ -68,7 +68,7 @@ namespace CALTETIX.IxlaTro.Core.Services
                         //URL取得
                         string description = null;
                         if (up.Links != null)
-                            foreach (var link in (List<Link>)up.Links)
+                            foreach (var link in up.Links)
                             {
                                 if (link.LinkClass == "Description")
                                     description = link.URL;
@@ -108,7 +108,7 @@ namespace CALTETIX.IxlaTro.Core.Services
                         string description = null;
                         string manual = null;
                         if (up.Links != null)
-                            foreach (var link in (List<Link>)up.Links)
+                            foreach (var link in up.Links)
                             {
                                 if (link.LinkClass == "Description")
                                     description = link.URL;

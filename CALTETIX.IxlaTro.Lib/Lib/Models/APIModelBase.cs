@@ -56,7 +56,7 @@ namespace CALTETIX.IxlaTro.Lib.Models
                 }
 
                 HttpClient client = new HttpClient();
-                client.Timeout = TimeSpan.FromSeconds(5);
+                client.Timeout = TimeSpan.FromSeconds(LavieWizConfig.HTTP_ServerTimeout);
 
                 //set last download time
                 if (ifModifiedSince != null)

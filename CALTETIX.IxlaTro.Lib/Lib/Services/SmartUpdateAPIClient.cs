@@ -317,7 +317,7 @@ namespace CALTETIX.IxlaTro.Lib.Services
                 var api = new APIBase
                 {
                     ProfileId = "Unknow",
-                    Uri = _Settings.Host + "/" + _Settings.LookupProfileURL + "/20170331/" + "WMI/" + GetWin32CS(caltetix.ManufactureName, caltetix.ModelNo) + "/",
+                    Uri = _Settings.Host + "/" + _Settings.LookupProfileURL + "/" + LavieWizConfig.API_VERSION + "/" + "WMI/" + GetWin32CS(caltetix.ManufactureName, caltetix.ModelNo) + "/",
                     DownloadPath = _Settings.XmlFilePath("LookupProfile")
                 };
 
@@ -381,7 +381,7 @@ namespace CALTETIX.IxlaTro.Lib.Services
                 var api = new APIBase
                 {
                     ProfileId = profileid,
-                    Uri = _Settings.Host + "/" + _Settings.GetProfileStateURL + "/20200901/" + UrlEncode(profileid) + "/" + _WMI.laneNo + "/" + UrlEncode(_WMI.lang) + "/",
+                    Uri = _Settings.Host + "/" + _Settings.GetProfileStateURL + "/" + LavieWizConfig.API_VERSION20 + "/" + UrlEncode(profileid) + "/" + _WMI.laneNo + "/" + UrlEncode(_WMI.lang) + "/",
                     DownloadPath = _Settings.XmlFilePath("GetProfileState")
                 };
 
@@ -405,7 +405,7 @@ namespace CALTETIX.IxlaTro.Lib.Services
             {
                 string profileid = _SMD.ProfileID;
                 NECPC caltetix = NECPC.Instance;
-                string url = _Settings.Host + "/" + _Settings.GetCheckListURL + "/20200901/" + UrlEncode(profileid)
+                string url = _Settings.Host + "/" + _Settings.GetCheckListURL + "/" + LavieWizConfig.API_VERSION20 + "/" + UrlEncode(profileid)
                     + "/" + UrlEncode(caltetix.LaneNo) + "/" + UrlEncode(_WMI.lang) + "/";
                 if (target == UpdateTarget.Gift)
                 {
@@ -460,7 +460,7 @@ namespace CALTETIX.IxlaTro.Lib.Services
                         var api = new APIBase
                         {
                             ProfileId= profid,
-                            Uri = _Settings.Host + "/" + url + "/20200901/" + UrlEncode(updaterid) + "/" + UrlEncode(_WMI.lang) + "/",
+                            Uri = _Settings.Host + "/" + url + "/" + LavieWizConfig.API_VERSION20 + "/" + UrlEncode(updaterid) + "/" + UrlEncode(_WMI.lang) + "/",
                             DownloadPath = _Settings.XmlFilePath(dpath, profid, updaterid),
                             Args = args
                         };
@@ -486,7 +486,7 @@ namespace CALTETIX.IxlaTro.Lib.Services
             {
                 var checklist = updater.IsGift ? _SMD.XGiftCheckList.DataRoot.Updaters : _SMD.XCheckList.DataRoot.Updaters;
                 string url = updater.IsGift ? _Settings.QueryResultGiftURL : _Settings.QueryResultURL;
-                string schema = updater.IsGift ? "20200901" : "20110601";
+                string schema = updater.IsGift ? LavieWizConfig.API_VERSION20 : LavieWizConfig.API_VERSION11;
                 UpdaterChecklist updaterchecklist = checklist.GetUpdaterCheckList(updater.UpdaterId);
                 Dictionary<string, string> args = ReviewCheckList(updaterchecklist);
                 if (args.Count <= 0)

@@ -329,7 +329,7 @@ namespace CALTETIX.IxlaTro.Lib.Services
                     {
                         Reboot |= (updater.UpdateProcedure?.Reboot != null);
                         await _UM?.Report(UpdateResults.Success, Reboot);
-                        if ((int)Operation == 0 || Operation == UpdateOperation.AutoGift)
+                        if (Operation == UpdateOperation.Auto || Operation == UpdateOperation.AutoGift)
                         {
                             DI<IAutoSuccessToast>.Instance?.ShowAutoSuccessToast(updater.UpdaterId);
                         }
@@ -362,7 +362,7 @@ namespace CALTETIX.IxlaTro.Lib.Services
                 {
                     Reboot |= (updater.UpdateProcedure?.Reboot != null);
                     await _UM?.Report(UpdateResults.Success, Reboot);
-                    if ((int)Operation == 0 || Operation == UpdateOperation.AutoGift)
+                    if (Operation == UpdateOperation.Auto || Operation == UpdateOperation.AutoGift)
                     {
                         DI<IAutoSuccessToast>.Instance?.ShowAutoSuccessToast(updater.UpdaterId);
                     }
